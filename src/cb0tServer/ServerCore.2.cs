@@ -12,6 +12,7 @@ using System.Windows.Forms;
 using ZLib;
 using Ares;
 using Ares.PacketHandlers;
+using Ares.ServerComponents;
 
 namespace cb0tServer
 {

@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using Ares.CommonObjects;
+using Ares.PacketHandlers;
+
+namespace cb0tServer
+{
+    internal static class Captcha
+    {
+        public static void LoadGuids() { }
+        public static void SaveGuids() { }
+    }
+}

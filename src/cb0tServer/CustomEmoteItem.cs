@@ -1,0 +1,13 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using Ares.CommonObjects;
+using Ares.PacketHandlers;
+
+namespace cb0tServer
+{
+    internal class CustomEmoteItem
+    {
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using Ares.CommonObjects;
+using Ares.PacketHandlers;
+
+namespace cb0tServer
+{
+    internal class FilterItem
+    {
+        public string args;
+        public string trigger;
+        public string type;
+    }
+}

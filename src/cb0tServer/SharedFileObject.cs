@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using Ares.CommonObjects;
+using Ares.PacketHandlers;
+
+namespace cb0tServer
+{
+    internal class SharedFileObject
+    {
+        public SharedFileObject() { }
+        public SharedFileObject(byte type, uint size, byte[] data, string name, string search) { }
+        public byte[] content;
+        public string name;
+        public string search;
+        public uint size;
+        public byte type;
+    }
+}

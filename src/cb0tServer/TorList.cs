@@ -1,0 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using Ares.CommonObjects;
+using Ares.PacketHandlers;
+
+namespace cb0tServer
+{
+    internal class TorList
+    {
+        public void Update() { }
+    }
+}
