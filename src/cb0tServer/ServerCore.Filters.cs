@@ -1,0 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using Ares.CommonObjects;
+using Ares.PacketHandlers;
+using Ares.ServerComponents;
+
+namespace cb0tServer
+{
+    public partial class ServerCore
+    {
+        private void OnWordFilterAfter(UserObject userobj, string text) { }
+        private string OnWordFilterBefore(UserObject userobj, string text) { return text; }
+    }
+}
