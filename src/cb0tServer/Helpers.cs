@@ -16,6 +16,9 @@ namespace cb0tServer
         public static string RemoveChars(string text, string chars) { return null; }
         public static string StripColors(string text) { return null; }
         public static string UnicodeText(string text) { return null; }
-        public static uint UnixTime() { return 0; }
+        public static uint UnixTime()
+        {
+            return (uint)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
+        }
     }
 }
