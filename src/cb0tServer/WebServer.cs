@@ -36,7 +36,7 @@ namespace cb0tServer
 
                 foreach (WebClientObject wsobj in clients)
                 {
-                    if (wsobj.IsSet())
+                    if (wsobj != null && wsobj.IsSet())
                     {
                         wsobj.Disconnect();
                     }
