@@ -50,18 +50,20 @@ namespace cb0tServer
 
                 reader.MoveToContent();
 
-                while (reader.Read())
-                {
-                    if (reader.NodeType != XmlNodeType.Element)
-                        continue;
+                reader.Read();
 
+                while (!reader.EOF)
+                {
                     FieldInfo field = typeof(CoreSettings).GetField(reader.Name, BindingFlags.Public | BindingFlags.Static);
 
                     if (field == null)
                         field = typeof(WebServerSettings).GetField(reader.Name, BindingFlags.Public | BindingFlags.Static);
 
-                    if (field == null)
+                    if (reader.NodeType != XmlNodeType.Element || field == null)
+                    {
+                        reader.Read();
                         continue;
+                    }
 
                     string value = reader.ReadElementContentAsString().Trim();
 
