@@ -7,9 +7,21 @@ using Ares.PacketHandlers;
 
 namespace cb0tServer
 {
+    /// <summary>
+    /// Rules of the file filter, applied to shared file names, from data/filefilters.xml.
+    /// </summary>
     internal static class FileFilters
     {
-        public static FilterItem[] GetFilters() { return null; }
-        public static void LoadFilters() { }
+        static List<FilterItem> filters = new List<FilterItem>();
+
+        public static FilterItem[] GetFilters()
+        {
+            return filters.ToArray();
+        }
+
+        public static void LoadFilters()
+        {
+            filters = FilterItem.Load("filefilters.xml");
+        }
     }
 }

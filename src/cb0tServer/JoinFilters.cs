@@ -7,9 +7,21 @@ using Ares.PacketHandlers;
 
 namespace cb0tServer
 {
+    /// <summary>
+    /// Rules of the join filter, applied to joining users, from data/joinfilters.xml.
+    /// </summary>
     internal static class JoinFilters
     {
-        public static FilterItem[] GetFilters() { return null; }
-        public static void LoadFilters() { }
+        static List<FilterItem> filters = new List<FilterItem>();
+
+        public static FilterItem[] GetFilters()
+        {
+            return filters.ToArray();
+        }
+
+        public static void LoadFilters()
+        {
+            filters = FilterItem.Load("joinfilters.xml");
+        }
     }
 }

@@ -7,9 +7,21 @@ using Ares.PacketHandlers;
 
 namespace cb0tServer
 {
+    /// <summary>
+    /// Rules of the PM filter, applied to private messages, from data/pmfilters.xml.
+    /// </summary>
     internal static class PMFilters
     {
-        public static FilterItem[] GetFilters() { return null; }
-        public static void LoadFilters() { }
+        static List<FilterItem> filters = new List<FilterItem>();
+
+        public static FilterItem[] GetFilters()
+        {
+            return filters.ToArray();
+        }
+
+        public static void LoadFilters()
+        {
+            filters = FilterItem.Load("pmfilters.xml");
+        }
     }
 }

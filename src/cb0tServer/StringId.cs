@@ -7,11 +7,12 @@ using Ares.PacketHandlers;
 
 namespace cb0tServer
 {
+    // line ids in data/template.txt
     internal static class StringId
     {
-        public const int FixYourCaps = 0;
-        public const int LoginUpdate = 0;
-        public const int UserSeen = 0;
-        public const int WelcomeMessage = 0;
+        public const int WelcomeMessage = 1;
+        public const int LoginUpdate = 2;
+        public const int UserSeen = 3;
+        public const int FixYourCaps = 4;
     }
 }

@@ -10,6 +10,7 @@ namespace cb0tServer
     internal class WhowasUserItem
     {
         public string name;
+        public IPAddress ip;
         public DateTime timestamp;
     }
 }

@@ -7,8 +7,21 @@ using Ares.PacketHandlers;
 
 namespace cb0tServer
 {
+    /// <summary>
+    /// Rules of the word filter, applied to public text and emotes, from data/wordfilters.xml.
+    /// </summary>
     internal static class WordFilters
     {
-        public static void LoadFilters() { }
+        static List<FilterItem> filters = new List<FilterItem>();
+
+        public static FilterItem[] GetFilters()
+        {
+            return filters.ToArray();
+        }
+
+        public static void LoadFilters()
+        {
+            filters = FilterItem.Load("wordfilters.xml");
+        }
     }
 }
