@@ -36,5 +36,32 @@ namespace cb0tServer
             else
                 userobj.SendOutboundPacket(ServerOutboundPackets.PMPacket(CoreSettings.room_bot, text));
         }
+
+        // Admin commands need the admin or host flag and at least the command's level; others are told no.
+        private bool Allowed(UserObject userobj, bool in_main, CommandLevels.LevelCodes code)
+        {
+            if ((userobj.admin || userobj.host) && userobj.level >= CommandLevels.GetLevel(code))
+                return true;
+
+            Reply(userobj, in_main, "\x000314You are not allowed to use this command");
+            return false;
+        }
+
+        // The logged-in user whose id starts args; rest is what follows it. Unknown ids are told.
+        private UserObject TargetUser(UserObject userobj, bool in_main, string args, out string rest)
+        {
+            string[] parts = args.Split(new char[] { ' ' }, 2);
+            ushort id;
+            UserObject target = null;
+            rest = parts.Length > 1 ? parts[1].Trim() : String.Empty;
+
+            if (ushort.TryParse(parts[0], out id))
+                target = UserPool.GetUserById(id);
+
+            if (target == null)
+                Reply(userobj, in_main, "\x000314Unknown user id: " + parts[0]);
+
+            return target;
+        }
     }
 }
