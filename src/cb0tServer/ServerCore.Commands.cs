@@ -19,6 +19,11 @@ namespace cb0tServer
 
             command = command.ToLower();
 
+            SCASPool.Broadcast(SCASOutboundPackets.CommandText(userobj.name + "> #" + text));
+
+            if (!in_main && userobj.host)
+                SCASPool.Broadcast(SCASOutboundPackets.HostPM(userobj, text));
+
             if (GlobalCommand(userobj, command, args, in_main)) return;
             if (AdminCommand(userobj, command, args, in_main)) return;
             if (RoomCommand(userobj, command, args, in_main)) return;
