@@ -44,6 +44,7 @@ namespace cb0tServer
             Whowas.Clear();
             Topics.LoadTopics();
             UrlTag.LoadUrlTag();
+            DynamicUrls.Load();
             WordFilters.LoadFilters();
             FileFilters.LoadFilters();
             JoinFilters.LoadFilters();
