@@ -9,7 +9,7 @@ namespace cb0tServer
 {
     internal static class AutoLogin
     {
-        public static int IsAdmin(UserObject userobj) { return 0; }
+        public static int IsAdmin(UserObject userobj) { return -1; }
         public static void LoadAutoLogins() { }
     }
 }

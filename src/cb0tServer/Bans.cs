@@ -11,6 +11,7 @@ namespace cb0tServer
     {
         public static void AddBan(UserObject userobj) { }
         public static void ClearBans() { }
+        public static bool IsBanned(UserObject userobj) { return false; }
         public static void LoadBans() { }
     }
 }

@@ -37,6 +37,8 @@ namespace cb0tServer
         public static bool clear_ban_enabled = false;
         public static int clear_ban_interval = 24;
         public static int dint = 30;
+        public static int clients_per_ip = 5;
+        public static int flood_limit = 15;
 
         public static void Load()
         {

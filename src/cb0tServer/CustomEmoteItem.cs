@@ -9,5 +9,8 @@ namespace cb0tServer
 {
     internal class CustomEmoteItem
     {
+        public byte[] image;
+        public string shortcut;
+        public byte size;
     }
 }

@@ -10,6 +10,20 @@ namespace cb0tServer
 {
     public partial class ServerCore
     {
-        private bool GlobalCommand(UserObject userobj, string command, string args, bool in_main) { return false; }
+        private bool GlobalCommand(UserObject userobj, string command, string args, bool in_main)
+        {
+            switch (command)
+            {
+                case "help":
+                    this.OnHelp(userobj, true);
+                    return true;
+
+                case "pmhelp":
+                    this.OnHelp(userobj, false);
+                    return true;
+            }
+
+            return false;
+        }
     }
 }

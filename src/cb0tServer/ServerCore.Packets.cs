@@ -10,9 +10,260 @@ namespace cb0tServer
 {
     public partial class ServerCore
     {
-        private void IPSend(UserObject userobj) { }
-        private void OnDnsAfter(UserObject userobj) { }
-        private void OnTimer() { }
-        private void ProcessReceivedPacket(UserObject client, byte id, AresDataPacket packet) { }
+        // Users with ipsend on get the addresses of each user who joins, as SendUserIPSend lists them.
+        private void IPSend(UserObject userobj)
+        {
+            foreach (UserObject user in UserPool.Users)
+                if (user.IsSet() && user.logged_in && user.ipsend)
+                    user.SendOutboundPacket(ServerOutboundPackets.PMPacket(CoreSettings.room_bot,
+                        "IPSEND: " + userobj.name + " " + userobj.physical_ip.ToString() + " " + userobj.local_ip.ToString() + " " + userobj.dc_port));
+        }
+
+        private void OnDnsAfter(UserObject userobj)
+        {
+            UserPool.BroadcastToAdmins(ServerOutboundPackets.AnnoucePacket("\x0003" + "14" + userobj.name + " [" + userobj.physical_ip.ToString() + "] is " + userobj.dns_value));
+        }
+
+        // every 30 seconds
+        private void OnTimer()
+        {
+            // Two avatars per period are allowed; an avatar_count of 10 or more keeps avatars off.
+            foreach (UserObject user in UserPool.Users)
+                if (user.IsSet() && user.avatar_count < 10)
+                    user.avatar_count = 0;
+        }
+
+        private void ProcessReceivedPacket(UserObject client, byte id, AresDataPacket packet)
+        {
+            client.last_update_time = this.time_now;
+
+            if (id == 2)
+            {
+                this.OnLogin(client, packet);
+                return;
+            }
+
+            if (!client.logged_in)
+                return;
+
+            if (!client.antiflood)
+            {
+                if (client.flood_time != this.time_now)
+                {
+                    client.flood_time = this.time_now;
+                    client.flood_count = 0;
+                }
+
+                if (++client.flood_count > CoreSettings.flood_limit)
+                {
+                    this.OnFlood(client, "packet " + id);
+                    this.OnPart(client);
+                    Stats.UsersParted++;
+                    return;
+                }
+            }
+
+            if (id != 80)
+            {
+                this.ProcessClientPacket(client, id, packet);
+                return;
+            }
+
+            // A compressed packet holds whole frames; each is handled as if it came alone.
+            packet = new AresDataPacket(ZLib.Zlib.Decompress(packet.ReadBytes(), true));
+
+            while (packet.Remaining() > 2 && client.IsSet())
+            {
+                ushort len = packet.ReadInt16();
+                byte inner_id = packet.ReadByte();
+                this.ProcessClientPacket(client, inner_id, new AresDataPacket(packet.ReadBytes(len)));
+            }
+        }
+
+        private void ProcessClientPacket(UserObject client, byte id, AresDataPacket packet)
+        {
+            switch (id)
+            {
+                case 9: // avatar
+                    if (!CoreSettings.avatars || ++client.avatar_count > 2)
+                        break;
+
+                    client.avatar = packet.ReadBytes();
+                    UserPool.Broadcast(client.vroom, ServerOutboundPackets.AvatarPacket(client));
+
+                    if (client.vroom == 0 && this.link_client.IsLinking())
+                        this.link_client.SendOutboundPacket(ServerOutboundPackets.AvatarPacket(client));
+                    break;
+
+                case 10: // public text
+                    {
+                        string text = packet.ReadString();
+                        string shown = this.OnTextBefore(client, text);
+
+                        if (shown.Length > 0)
+                            this.OnTextAfter(client, shown);
+
+                        if (text.StartsWith("#") || text.StartsWith("/"))
+                            this.OnCommand(client, text.Substring(1), true);
+                        break;
+                    }
+
+                case 11: // emote
+                    {
+                        string text = this.OnEmoteBefore(client, packet.ReadString());
+
+                        if (text.Length > 0)
+                            this.OnEmoteAfter(client, text);
+                        break;
+                    }
+
+                case 13: // personal message; an admin-set message stays
+                    if (!CoreSettings.avatars || PMessages.IsAdminMsg(client) != null)
+                        break;
+
+                    client.user_message = packet.ReadString();
+                    UserPool.Broadcast(client.vroom, ServerOutboundPackets.PersonalMessagePacket(client, client.user_message));
+
+                    if (client.vroom == 0 && this.link_client.IsLinking())
+                        this.link_client.SendOutboundPacket(ServerOutboundPackets.PersonalMessagePacket(client, client.user_message));
+                    break;
+
+                case 25: // private message
+                    {
+                        string name = packet.ReadString();
+                        string text = packet.ReadString();
+
+                        if (name == CoreSettings.room_bot)
+                        {
+                            this.OnCommand(client, text.StartsWith("#") || text.StartsWith("/") ? text.Substring(1) : text, false);
+                            break;
+                        }
+
+                        if (!this.OnPMFilter(client, text))
+                            break;
+
+                        UserObject target = UserPool.GetUserByName(name);
+
+                        if (target != null)
+                        {
+                            if (Settings.pm_block.Contains(target.name) || target.ignores.Contains(client.name))
+                                client.SendOutboundPacket(ServerOutboundPackets.IgnoringYouPacket(target.name));
+                            else
+                                target.SendOutboundPacket(ServerOutboundPackets.PMPacket(client.name, text));
+                        }
+                        else if (this.link_client.IsLinking() && this.link_client.GetUser(name) != null)
+                            this.link_client.SendOutboundPacket(ServerOutboundPackets.LinkDataToTarget(name, ServerOutboundPackets.PMPacket(client.name, text)));
+                        else
+                            client.SendOutboundPacket(ServerOutboundPackets.OfflinePacket(name));
+                        break;
+                    }
+
+                case 45: // ignore (1) or unignore (0) a name
+                    {
+                        bool ignore = packet.ReadByte() == 1;
+                        string name = packet.ReadString();
+
+                        if (!ignore)
+                            client.ignores.Remove(name);
+                        else if (!client.ignores.Contains(name))
+                            client.ignores.Add(name);
+                        break;
+                    }
+
+                case 74: // command
+                    this.OnCommand(client, packet.ReadString(), true);
+                    break;
+            }
+        }
+
+        // The Ares login, read in its field order, then the join checks in order.
+        private void OnLogin(UserObject userobj, AresDataPacket packet)
+        {
+            userobj.guid = packet.ReadGuid();
+            userobj.files = packet.ReadInt16();
+            packet.SkipByte(); // encryption
+            userobj.dc_port = packet.ReadInt16();
+            userobj.node_ip = packet.ReadIP();
+            userobj.node_port = packet.ReadInt16();
+            userobj.line_type = packet.ReadInt32();
+            userobj.orgName = packet.ReadString();
+            userobj.version = packet.ReadString();
+            userobj.local_ip = packet.ReadIP();
+            packet.SkipBytes(4); // the external address the client believes it has
+            byte features = packet.ReadByte();
+            userobj.browse = (features & 2) == 2;
+            userobj.supports_compression = (features & 4) == 4;
+            packet.SkipBytes(3); // uploads, upload slots, queued
+
+            if (packet.Remaining() > 2)
+            {
+                userobj.age = packet.ReadByte();
+                userobj.sex = packet.ReadByte();
+                userobj.country = packet.ReadByte();
+                userobj.region = packet.ReadString();
+            }
+
+            userobj.name = NameHelpers.FormatJoiningName(userobj);
+
+            string refusal = null;
+
+            if (Bans.IsBanned(userobj))
+                refusal = "you are banned";
+            else if (RangeBans.IsBanned(userobj))
+                refusal = "your address is banned";
+            else if (this.tor.IsExit(userobj.physical_ip))
+            {
+                AdminLog.ReportProxy(userobj);
+                refusal = "tor is not allowed";
+            }
+            else if (UserPool.ClientCount(userobj) >= CoreSettings.clients_per_ip)
+                refusal = "too many clients from your address";
+            else if (Settings.filter && !this.OnJoinFilterBefore(userobj))
+                refusal = "refused by the join filter";
+
+            if (refusal == null)
+            {
+                UserObject ghost = UserPool.FindGhost(userobj);
+
+                if (ghost != null)
+                {
+                    ghost.Disconnect();
+                    this.OnPart(ghost);
+                    Stats.UsersParted++;
+                }
+
+                if (UserPool.NameExists(userobj, userobj.name))
+                    refusal = "your name is in use";
+            }
+
+            if (refusal != null)
+            {
+                userobj.SendOutboundPacket(ServerOutboundPackets.AnnoucePacket("\x0003" + "04join refused: " + refusal));
+                userobj.Disconnect();
+                return;
+            }
+
+            IPAddress ip = userobj.physical_ip;
+
+            if (ip.Equals(IPAddress.Loopback) || ip.Equals(CoreSettings.room_external_ip) || ip.Equals(CoreSettings.additional_host))
+            {
+                userobj.host = true;
+                userobj.admin = true;
+                userobj.level = 5;
+            }
+
+            // 127.x is this machine, which needs no lookup.
+            if (IPAddress.IsLoopback(ip))
+                userobj.dns_value = "localhost";
+            else
+                Dns.BeginGetHostEntry(ip, result =>
+                {
+                    try { userobj.dns_value = Dns.EndGetHostEntry(result).HostName; }
+                    catch { }
+                }, null);
+
+            Stats.JoinedUsers++;
+            this.OnJoin(userobj);
+        }
     }
 }

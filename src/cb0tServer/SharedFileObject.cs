@@ -10,7 +10,14 @@ namespace cb0tServer
     internal class SharedFileObject
     {
         public SharedFileObject() { }
-        public SharedFileObject(byte type, uint size, byte[] data, string name, string search) { }
+        public SharedFileObject(byte type, uint size, byte[] data, string name, string search)
+        {
+            this.type = type;
+            this.size = size;
+            this.content = data;
+            this.name = name;
+            this.search = search;
+        }
         public byte[] content;
         public string name;
         public string search;

@@ -9,7 +9,7 @@ namespace cb0tServer
 {
     internal static class StringTemplate
     {
-        public static string GetString(int id) { return null; }
+        public static string GetString(int id) { return String.Empty; }
         public static void LoadTemplate() { }
     }
 }

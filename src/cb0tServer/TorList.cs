@@ -9,6 +9,13 @@ namespace cb0tServer
 {
     internal class TorList
     {
+        private List<IPAddress> exits = new List<IPAddress>();
+
+        public bool IsExit(IPAddress ip)
+        {
+            return this.exits.Contains(ip);
+        }
+
         public void Update() { }
     }
 }

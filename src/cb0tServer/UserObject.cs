@@ -30,8 +30,10 @@ namespace cb0tServer
             this.user_message = String.Empty;
         }
         public bool admin;
+        public byte age;
         public bool antiflood;
         public bool auto_redirect;
+        public byte[] avatar;
         public int avatar_count;
         public bool bansend;
         public bool browse;
@@ -40,6 +42,7 @@ namespace cb0tServer
         public bool custom_client;
         public List<CustomEmoteItem> custom_emotes = new List<CustomEmoteItem>();
         public List<string> custom_tags = new List<string>();
+        public byte country;
         public bool customname;
         public string customname_text;
         public ushort dc_port;
@@ -48,7 +51,9 @@ namespace cb0tServer
         public string echo_text;
         public ushort files;
         public int files_checked;
-        public object font;
+        public int flood_count;
+        public int flood_time;
+        public byte[] font;
         public bool got_dns;
         public Guid guid;
         public bool host;
@@ -59,6 +64,7 @@ namespace cb0tServer
         public bool kiddied;
         public int last_update_time;
         public byte level;
+        public uint line_type;
         public IPAddress local_ip;
         public bool logged_in;
         public bool logsend;
@@ -73,7 +79,9 @@ namespace cb0tServer
         public IPAddress physical_ip;
         public List<PingUserObject> pings = new List<PingUserObject>();
         public int receive_fails;
+        public string region = String.Empty;
         public int session_spawn_time;
+        public byte sex;
         public Socket socket;
         public bool supports_compression;
         public bool supports_custom_emotes;

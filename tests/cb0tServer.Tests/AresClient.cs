@@ -31,6 +31,78 @@ namespace cb0tServer.Tests
         }
 
         /// <summary>
+        /// Sends strings, each ended by a 0 byte, as one packet.
+        /// </summary>
+        public void SendText(byte id, params string[] fields)
+        {
+            AresDataPacket p = new AresDataPacket();
+            foreach (string field in fields)
+                p.WriteString(field);
+            Send(id, p.ToByteArray());
+        }
+
+        /// <summary>
+        /// Sends the Ares login (2) and waits for its ack (3); the name the room gave, or null when refused.
+        /// </summary>
+        public string Login(string name)
+        {
+            AresDataPacket p = new AresDataPacket();
+            p.WriteBytes(Guid.NewGuid().ToByteArray());
+            p.WriteInt16(0); // files
+            p.WriteByte(0); // encryption
+            p.WriteInt16(5000); // DC port
+            p.WriteIP(IPAddress.Any); // node IP and port
+            p.WriteInt16(0);
+            p.WriteInt32(0); // line type
+            p.WriteString(name);
+            p.WriteString("test client");
+            p.WriteIP(((IPEndPoint)Tcp.Client.LocalEndPoint).Address);
+            p.WriteIP(IPAddress.Any); // external IP
+            p.WriteByte(2); // features: browse
+            p.WriteBytes(new byte[3]); // uploads, slots, queued
+            p.WriteBytes(new byte[] { 20, 1, 0 }); // age, sex, country
+            p.WriteString("here", false);
+            Send(2, p.ToByteArray());
+            AresDataPacket ack = WaitFor(3);
+            return ack == null ? null : ack.ReadString();
+        }
+
+        /// <summary>
+        /// Waits until the room has handled what this client sent before: a PM to an absent name
+        /// comes back as the offline reply (27).
+        /// </summary>
+        public void Sync()
+        {
+            SendText(25, "nobody at all", "sync");
+            WaitFor(27);
+        }
+
+        /// <summary>
+        /// The next announce (44) that contains the text.
+        /// </summary>
+        public bool WaitAnnounce(string text, int ms = 5000)
+        {
+            return WaitFor(44, p => p.ReadString().Contains(text), ms) != null;
+        }
+
+        /// <summary>
+        /// The next packet of this id whose first field is the name and whose second contains the
+        /// text: public text (10), emote (11), personal message (13), PM (25), part (22), avatar (9).
+        /// </summary>
+        public bool WaitFrom(byte id, string name, string text = "", int ms = 5000)
+        {
+            return WaitFor(id, p => p.ReadString() == name && p.ReadString().Contains(text), ms) != null;
+        }
+
+        /// <summary>
+        /// The next join (20) or user-list item (30) of the named user.
+        /// </summary>
+        public bool WaitUser(byte id, string name, int ms = 5000)
+        {
+            return WaitFor(id, p => { p.SkipBytes(19); return p.ReadString() == name; }, ms) != null;
+        }
+
+        /// <summary>
         /// The next packet of this id whose payload passes the test, within the timeout; null when none came.
         /// </summary>
         internal AresDataPacket WaitFor(byte id, Func<AresDataPacket, bool> test = null, int ms = 5000)
