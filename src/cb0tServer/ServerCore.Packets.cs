@@ -220,6 +220,8 @@ namespace cb0tServer
                 refusal = "too many clients from your address";
             else if (Settings.filter && !this.OnJoinFilterBefore(userobj))
                 refusal = "refused by the join filter";
+            else if (Settings.anon && userobj.name.StartsWith("anon "))
+                refusal = "a name is needed";
 
             if (refusal == null)
             {

@@ -67,7 +67,7 @@ namespace cb0tServer.Tests
                 using (AresClient b = Client("127.0.0.3", "r1 c"))
                 {
                     Assert.True(b.WaitFrom(25, CoreSettings.room_bot, "r1 pm for r1 c"));
-                    Assert.False(Got(b, "r1 greeting"));
+                    Assert.False(Got(b, "hi r1 c"));
                 }
 
                 Assert.True(Command(h, "#pmgreetmsg off", "pm greet message is off"));
@@ -158,10 +158,10 @@ namespace cb0tServer.Tests
         public void WordFilterFileWithFilterOnCensorsAndReplacesAndHelpNamesTheFiles()
         {
             Func<string, string> b64 = s => Convert.ToBase64String(Encoding.UTF8.GetBytes(s));
-            Func<string, string, string, string> filter = (trigger, type, args) => "<filter><trigger>" + b64(trigger) +
-                "</trigger><type>" + b64(type) + "</type><args>" + b64(args) + "</args></filter>";
+            Func<string, string, string, string> filter = (trigger, type, args) => "<filter>\n<trigger>" + b64(trigger) +
+                "</trigger>\n<type>" + b64(type) + "</type>\n<args>" + b64(args) + "</args>\n</filter>\n";
             string file = RunOnceFileUpdater.sbotpath + "data/wordfilters.xml";
-            File.WriteAllText(file, "<filters>" + filter("r4 darn", "censor", "") + filter("gosh", "replace", "golly") + "</filters>");
+            File.WriteAllText(file, "<filters>\n" + filter("r4 darn", "censor", "") + filter("gosh", "replace", "golly") + "</filters>");
 
             using (AresClient h = Client("127.0.0.1", "r4 host"))
             using (AresClient a = Client("127.0.0.2", "r4 a"))
@@ -174,7 +174,9 @@ namespace cb0tServer.Tests
                 Assert.True(Command(h, "#filter on", "filter is on"));
                 a.SendText(10, "oh r4 darn it");
                 a.SendText(10, "r4 gosh");
-                Assert.Equal("r4 golly", b.WaitFor(10, p => p.ReadString() == "r4 a").ReadString());
+                AresDataPacket text = b.WaitFor(10, p => p.ReadString() == "r4 a");
+                text.ReadString();
+                Assert.Equal("r4 golly", text.ReadString());
 
                 Assert.True(Command(h, "#filter off", "filter is off"));
                 File.Delete(file);
