@@ -32,7 +32,7 @@ namespace cb0tServer
      
 
 
-        string removeEntities(string str) { 
+        internal static string removeEntities(string str) { 
             string s = str;
             s = s.Replace("&quot;", "\"");
             s = s.Replace("&amp;", "&");
@@ -47,7 +47,7 @@ namespace cb0tServer
         /// For example, "a&lt;b&gt;c&lt;i&gt;d" becomes "acd". A stray '&gt;' before any '&lt;'
         /// stops the loop and is left in place.
         /// </summary>
-        string removeHtml(string unfiltered)
+        internal static string removeHtml(string unfiltered)
         {
             string s = unfiltered;
             while (s.IndexOf("<") > -1 && s.IndexOf(">") > -1 && s.IndexOf("<") < s.IndexOf(">"))
