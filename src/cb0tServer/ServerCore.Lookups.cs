@@ -17,60 +17,69 @@ namespace cb0tServer
 
         private bool LookupCommand(UserObject userobj, string command, string args, bool in_main)
         {
-            if (!(userobj.admin || userobj.host)) return false;
-
             string[] langs = translator.Languages();
-            string[] words = args.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            ushort id = 0;
-            int lang = -1;
-            UserObject target = words.Length > 0 && ushort.TryParse(words[0], out id) ? UserPool.GetUserById(id) : null;
+            UserObject target;
+            string rest;
+            IPAddress ip;
+            int lang;
 
-            if (command == "define" && args.Length > 0 && userobj.level >= CommandLevels.GetLevel(CommandLevels.LevelCodes.define))
+            switch (command)
             {
-                dictionary.Query(userobj.vroom, args);
-            }
-            else if (command == "urban" && args.Length > 0 && userobj.level >= CommandLevels.GetLevel(CommandLevels.LevelCodes.urban))
-            {
-                urban.Query(userobj.vroom, args);
-            }
-            else if (command == "wiki" && args.Length > 0 && userobj.level >= CommandLevels.GetLevel(CommandLevels.LevelCodes.wiki))
-            {
-                wikipedia.Query(userobj.vroom, args);
-            }
-            else if (command == "trace" && userobj.level >= CommandLevels.GetLevel(CommandLevels.LevelCodes.trace))
-            {
-                IPAddress ip;
+                case "define":
+                    if (Allowed(userobj, in_main, CommandLevels.LevelCodes.define) && args.Length > 0)
+                        dictionary.Query(userobj.vroom, args);
+                    return true;
 
-                if (target != null)
-                    isp_trace.Query(userobj.vroom, target);
-                else if (words.Length > 0 && !ushort.TryParse(words[0], out id) && IPAddress.TryParse(words[0], out ip))
-                    isp_trace.QueryByIP(userobj.vroom, ip.ToString());
-            }
-            else if (command == "listlang" && userobj.level >= CommandLevels.GetLevel(CommandLevels.LevelCodes.listlang))
-            {
-                for (int i = 0; i < langs.Length; i++)
-                    Reply(userobj, in_main, i + " - " + langs[i]);
-            }
-            else if (command == "translate" && userobj.level >= CommandLevels.GetLevel(CommandLevels.LevelCodes.translate))
-            {
-                if (target != null && words.Length > 1 && int.TryParse(words[1], out lang) && lang >= 0 && lang < langs.Length)
-                {
-                    target.translate = true;
-                    target.translate_type = lang;
-                    Reply(userobj, in_main, target.name + " is now translated " + langs[lang]);
-                }
-            }
-            else if (command == "untranslate" && userobj.level >= CommandLevels.GetLevel(CommandLevels.LevelCodes.untranslate))
-            {
-                if (target != null)
-                {
-                    target.translate = false;
-                    Reply(userobj, in_main, target.name + " is no longer translated");
-                }
-            }
-            else return false;
+                case "urban":
+                    if (Allowed(userobj, in_main, CommandLevels.LevelCodes.urban) && args.Length > 0)
+                        urban.Query(userobj.vroom, args);
+                    return true;
 
-            return true;
+                case "wiki":
+                    if (Allowed(userobj, in_main, CommandLevels.LevelCodes.wiki) && args.Length > 0)
+                        wikipedia.Query(userobj.vroom, args);
+                    return true;
+
+                case "trace":
+                    if (!Allowed(userobj, in_main, CommandLevels.LevelCodes.trace))
+                        return true;
+                    if (args.IndexOf('.') > -1 && IPAddress.TryParse(args, out ip))
+                        isp_trace.QueryByIP(userobj.vroom, args);
+                    else if ((target = TargetUser(userobj, in_main, args, out rest)) != null)
+                        isp_trace.Query(userobj.vroom, target);
+                    return true;
+
+                case "listlang":
+                    if (Allowed(userobj, in_main, CommandLevels.LevelCodes.listlang))
+                        for (int i = 0; i < langs.Length; i++)
+                            Reply(userobj, in_main, i + " - " + langs[i]);
+                    return true;
+
+                case "translate":
+                    if (!Allowed(userobj, in_main, CommandLevels.LevelCodes.translate))
+                        return true;
+                    target = TargetUser(userobj, in_main, args, out rest);
+                    if (target != null && int.TryParse(rest, out lang) && lang >= 0 && lang < langs.Length)
+                    {
+                        target.translate = true;
+                        target.translate_type = lang;
+                        Reply(userobj, in_main, target.name + " is now translated " + langs[lang]);
+                    }
+                    return true;
+
+                case "untranslate":
+                    if (!Allowed(userobj, in_main, CommandLevels.LevelCodes.untranslate))
+                        return true;
+                    target = TargetUser(userobj, in_main, args, out rest);
+                    if (target != null)
+                    {
+                        target.translate = false;
+                        Reply(userobj, in_main, target.name + " is no longer translated");
+                    }
+                    return true;
+            }
+
+            return false;
         }
     }
 }
