@@ -8,18 +8,18 @@ namespace cb0tServer
 {
     internal class TorList
     {
-        List<IPAddress> list = new List<IPAddress>();
+        private List<IPAddress> exits = new List<IPAddress>();
         Thread thread;
+
+        public bool IsExit(IPAddress ip)
+        {
+            return this.exits.Contains(ip);
+        }
 
         public void Update()
         {
             thread = new Thread(Work);
             thread.Start();
-        }
-
-        public bool IsListed(IPAddress ip)
-        {
-            return list.Contains(ip);
         }
 
         void Work()
@@ -43,7 +43,7 @@ namespace cb0tServer
                 }
                 reader.Close();
 
-                list = found;
+                this.exits = found;
             }
             catch
             {
