@@ -22,6 +22,8 @@ namespace cb0tServer.Tests
             Directory.CreateDirectory(Folder + "data");
             RunOnceFileUpdater.sbotpath = Folder;
             AdminLog.Init();
+            // web lookups of the room (Tor list, server list...) go to a closed port on this machine unless a test points them elsewhere
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + FreePort());
             Start();
         }
 
