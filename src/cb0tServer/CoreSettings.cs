@@ -37,6 +37,8 @@ namespace cb0tServer
         public static bool clear_ban_enabled = false;
         public static int clear_ban_interval = 24;
         public static int dint = 30;
+        public static string server_list_url = "http://serverlist.example/servers.txt";
+        public static bool autostart = false;
 
         public static void Load()
         {
@@ -63,7 +65,7 @@ namespace cb0tServer
                     if (field == null)
                         continue;
 
-                    string value = reader.ReadElementContentAsString().Trim();
+                    string value = reader.ReadString().Trim();
 
                     if (field.FieldType == typeof(IPAddress))
                         field.SetValue(null, IPAddress.Parse(value));

@@ -36,6 +36,7 @@ namespace sb0t_winGUI
             this.Controls.Add(this.web_button);
             this.Controls.Add(this.status_label);
             this.FormClosing += delegate { this.StopAll(); };
+            this.Load += delegate { if (CoreSettings.autostart) this.RoomButtonClick(this, EventArgs.Empty); };
             this.ShowStatus();
         }
 
