@@ -115,7 +115,7 @@ namespace cb0tServer
                     reader.ReadToFollowing("port");
                     ChannelListItem room = NewRoom(ip, ushort.Parse(reader.ReadString()));
                     reader.ReadToFollowing("last");
-                    room.last = reader.ReadString();
+                    room.last = int.Parse(reader.ReadString()).ToString();
                     reader.ReadToFollowing("users");
                     room.users = ushort.Parse(reader.ReadString());
                     reader.ReadToFollowing("name");
