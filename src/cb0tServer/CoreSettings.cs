@@ -37,6 +37,8 @@ namespace cb0tServer
         public static bool clear_ban_enabled = false;
         public static int clear_ban_interval = 24;
         public static int dint = 30;
+        public static int clients_per_ip = 5;
+        public static int flood_limit = 15;
         public static string server_list_url = "http://serverlist.example/servers.txt";
         public static bool autostart = false;
 
@@ -52,20 +54,22 @@ namespace cb0tServer
 
                 reader.MoveToContent();
 
-                while (reader.Read())
-                {
-                    if (reader.NodeType != XmlNodeType.Element)
-                        continue;
+                reader.Read();
 
+                while (!reader.EOF)
+                {
                     FieldInfo field = typeof(CoreSettings).GetField(reader.Name, BindingFlags.Public | BindingFlags.Static);
 
                     if (field == null)
                         field = typeof(WebServerSettings).GetField(reader.Name, BindingFlags.Public | BindingFlags.Static);
 
-                    if (field == null)
+                    if (reader.NodeType != XmlNodeType.Element || field == null)
+                    {
+                        reader.Read();
                         continue;
+                    }
 
-                    string value = reader.ReadString().Trim();
+                    string value = reader.ReadElementContentAsString().Trim();
 
                     if (field.FieldType == typeof(IPAddress))
                         field.SetValue(null, IPAddress.Parse(value));

@@ -259,8 +259,11 @@ namespace cb0tServer
 
         private bool UdpCommand(UserObject userobj, string command, string args, bool in_main)
         {
-            if (command != "roomsearch" || args.Length == 0 || userobj.level < CommandLevels.GetLevel(CommandLevels.LevelCodes.roomsearch))
+            if (command != "roomsearch" || args.Length == 0)
                 return false;
+
+            if (!Allowed(userobj, in_main, CommandLevels.LevelCodes.roomsearch))
+                return true;
 
             int found = 0;
 

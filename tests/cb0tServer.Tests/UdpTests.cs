@@ -16,6 +16,13 @@ namespace cb0tServer.Tests
     [Collection("server")]
     public class UdpTests
     {
+        private ServerFixture fixture;
+
+        public UdpTests(ServerFixture fixture)
+        {
+            this.fixture = fixture;
+        }
+
         [Fact]
         public void DownloadsTheServerListWhenNoneIsSavedAndSavesIt()
         {
@@ -107,6 +114,48 @@ namespace cb0tServer.Tests
                 Assert.Equal(port, info.ReadInt16());
                 info.ReadInt16();
                 Assert.Equal("tested room", info.ReadString());
+            }
+        }
+
+        [Fact]
+        public void RoomsearchFindsTheOtherRoomWithItsUserCount()
+        {
+            int other = ServerFixture.FreePort();
+            bool show_on_list = CoreSettings.show_on_list;
+            IPAddress additional_host = CoreSettings.additional_host, external_ip = CoreSettings.room_external_ip;
+
+            fixture.Server.Kill();
+            WriteCache(fixture.Folder, other);
+            CoreSettings.show_on_list = true;
+            CoreSettings.additional_host = IPAddress.Parse("127.0.0.5"); // 127.0.0.1 may be taken for a firewall checker
+            fixture.Start();
+
+            try
+            {
+                using (RoomProcess room = new RoomProcess("second room", other, true))
+                using (AresClient host = new AresClient("127.0.0.5", CoreSettings.room_port))
+                {
+                    WriteCache(room.Folder, CoreSettings.room_port);
+                    room.Start();
+                    host.Login("u1 host");
+
+                    bool found = false;
+                    for (int i = 0; i < 20 && !found; i++)
+                    {
+                        host.SendText(10, "#roomsearch SECOND");
+                        found = host.WaitAnnounce("second room [1 users] arlnk://", 500);
+                    }
+                    Assert.True(found);
+                }
+            }
+            finally
+            {
+                fixture.Server.Kill();
+                File.Delete(fixture.Folder + "data/gcache.xml");
+                CoreSettings.show_on_list = show_on_list;
+                CoreSettings.additional_host = additional_host;
+                CoreSettings.room_external_ip = external_ip;
+                fixture.Start();
             }
         }
 
