@@ -39,6 +39,8 @@ namespace cb0tServer
         public static int dint = 30;
         public static int clients_per_ip = 5;
         public static int flood_limit = 15;
+        public static string server_list_url = "http://serverlist.example/servers.txt";
+        public static bool autostart = false;
 
         public static void Load()
         {
