@@ -37,6 +37,10 @@ namespace cb0tServer
         public static bool clear_ban_enabled = false;
         public static int clear_ban_interval = 24;
         public static int dint = 30;
+        public static string password1 = "";
+        public static string password2 = "";
+        public static string password3 = "";
+        public static string password4 = "";
 
         public static void Load()
         {
