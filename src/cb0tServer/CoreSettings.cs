@@ -41,6 +41,8 @@ namespace cb0tServer
         public static string password2 = "";
         public static string password3 = "";
         public static string password4 = "";
+        public static int clients_per_ip = 5;
+        public static int flood_limit = 15;
 
         public static void Load()
         {
