@@ -24,7 +24,7 @@ namespace cb0tServer
             this.banstats = new List<string>();
             this.udp_firewall_checkers = new List<IPAddress>();
             this.c4_sessions = new List<Connect4>();
-            this.hidden_words = new List<string>();
+            this.hidden_words = new List<string>(new string[] { "#whisper" });
             this.translator = new Translator();
             this.tor = new TorList();
         }

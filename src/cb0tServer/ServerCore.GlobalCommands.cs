@@ -103,8 +103,12 @@ namespace cb0tServer
                         ping.name = target.name;
                         ping.timestamp = DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond;
                         userobj.pings.Add(ping);
-                        // TODO the request the target's client answers by itself
+                        target.SendOutboundPacket(ServerOutboundPackets.PMPacket(CoreSettings.room_bot, "\x0001PING\x0001"));
                     }
+                    return true;
+
+                case "\x0001ping\x0001": // the target's client answers the PING above in a PM to the bot
+                    UserPool.BroadcastPingReply(userobj, DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond);
                     return true;
 
                 case "quote":
