@@ -9,6 +9,12 @@ namespace cb0tServer
 {
     internal class CustomEmoteItem
     {
+        public CustomEmoteItem(string shortcut, byte size, byte[] image)
+        {
+            this.shortcut = shortcut;
+            this.size = size;
+            this.image = image;
+        }
         public byte[] image;
         public string shortcut;
         public byte size;

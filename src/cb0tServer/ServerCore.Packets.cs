@@ -170,10 +170,161 @@ namespace cb0tServer
                         break;
                     }
 
+                case 50: // share a file; types the room refuses are dropped
+                    {
+                        SharedFileObject file = FileBrowseHelpers.CreateFileObject(packet);
+
+                        if (file == null)
+                            break;
+
+                        client.AddFile(file);
+
+                        if (Settings.sharefiles)
+                            UserPool.BroadcastToAdmins(ServerOutboundPackets.AnnoucePacket("\x0003" + "14" + client.name + " is sharing " + file.name));
+
+                        if (Settings.filter)
+                            this.OnFileReceived(client, file);
+                        break;
+                    }
+
+                case 51: // unshare a file, sent as it was shared
+                    {
+                        SharedFileObject file = FileBrowseHelpers.CreateFileObject(packet);
+
+                        if (file != null)
+                            client.RemoveFile(file);
+                        break;
+                    }
+
+                case 52: // browse
+                    FileBrowseHelpers.ProcessBrowseRequest(this.link_client, client, packet);
+                    break;
+
+                case 60: // search
+                    FileBrowseHelpers.ProcessSearchRequest(client, packet);
+                    break;
+
+                case 70: // supernodes
+                    {
+                        byte[] nodes = UserPool.GetSuperNodes();
+
+                        if (nodes != null)
+                            client.SendOutboundPacket(RelayPacket(70, nodes));
+                        break;
+                    }
+
                 case 74: // command
                     this.OnCommand(client, packet.ReadString(), true);
                     break;
+
+                case 200: // custom data for one user: ident, target, data
+                    {
+                        client.custom_client = true;
+                        string ident = packet.ReadString();
+                        UserObject target = UserPool.GetUserByName(packet.ReadString());
+
+                        if (target != null)
+                            target.SendOutboundPacket(RelayPacket(200, packet.ReadBytes(), ident, client.name));
+                        break;
+                    }
+
+                case 201: // custom data for all custom clients: ident, data
+                    {
+                        client.custom_client = true;
+                        string ident = packet.ReadString();
+                        UserPool.BroadcastCustomData(client, RelayPacket(200, packet.ReadBytes(), ident, client.name));
+                        break;
+                    }
+
+                case 204: // font, kept as sent
+                    client.font = packet.ReadBytes();
+                    UserPool.Broadcast(client.vroom, ServerOutboundPackets.Font(client));
+                    break;
+
+                case 206: // custom tags
+                    while (packet.Remaining() > 0)
+                        client.custom_tags.Add(packet.ReadString());
+                    break;
+
+                case 220: // the answer to the room's custom emoticon support packet
+                    if (!CoreSettings.supports_custom_emoticons)
+                        break;
+
+                    client.supports_custom_emotes = true;
+                    UserPool.SendCustomEmotes(client);
+                    break;
+
+                case 221: // custom emoticon added: shortcut, size, image
+                    {
+                        if (!client.supports_custom_emotes)
+                            break;
+
+                        CustomEmoteItem emote = new CustomEmoteItem(packet.ReadString(), packet.ReadByte(), packet.ReadBytes());
+                        client.custom_emotes.Add(emote);
+                        UserPool.BroadcastToVroomCustomEmotes(client.vroom, ServerOutboundPackets.CustomEmoteItem(client, emote));
+                        break;
+                    }
+
+                case 222: // custom emoticon deleted: shortcut
+                    {
+                        if (!client.supports_custom_emotes)
+                            break;
+
+                        string shortcut = packet.ReadString();
+                        client.custom_emotes.RemoveAll(x => x.shortcut == shortcut);
+                        UserPool.BroadcastCustomEmoticon(client, RelayPacket(222, new byte[0], client.name, shortcut));
+                        break;
+                    }
+
+                case 250: // voice clips taken: public, private
+                    if (!CoreSettings.can_vc)
+                        break;
+
+                    client.voice_chat = packet.ReadByte() == 1;
+                    client.voice_private_chat = packet.ReadByte() == 1;
+                    UserPool.Broadcast(client.vroom, ServerOutboundPackets.VoiceChatUserSupport(client));
+                    break;
+
+                case 251: // public voice clip, first part and chunks; the room sends them on one id higher
+                case 253:
+                    if (CoreSettings.can_vc)
+                        UserPool.BroadcastVoiceClip(client, RelayPacket((byte)(id + 1), packet.ReadBytes(), client.name));
+                    break;
+
+                case 252: // private voice clip: target, then as public
+                case 254:
+                    {
+                        if (!CoreSettings.can_vc)
+                            break;
+
+                        UserObject target = UserPool.GetUserByName(packet.ReadString());
+
+                        if (target != null && target.voice_private_chat && !target.voice_chat_ignores.Contains(client.name))
+                            target.SendOutboundPacket(RelayPacket((byte)(id + 1), packet.ReadBytes(), client.name));
+                        break;
+                    }
+
+                case 255: // voice clips of a name ignored, or heard again
+                    {
+                        string name = packet.ReadString();
+
+                        if (!client.voice_chat_ignores.Remove(name))
+                            client.voice_chat_ignores.Add(name);
+                        break;
+                    }
             }
+        }
+
+        // The strings, each ended by a 0 byte, then the data.
+        private static byte[] RelayPacket(byte id, byte[] data, params string[] fields)
+        {
+            AresDataPacket p = new AresDataPacket();
+
+            foreach (string field in fields)
+                p.WriteString(field);
+
+            p.WriteBytes(data);
+            return p.ToAresPacket(id);
         }
 
         // The Ares login, read in its field order, then the join checks in order.

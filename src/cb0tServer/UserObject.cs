@@ -184,5 +184,17 @@ namespace cb0tServer
 
             return this.shared_files.ToArray();
         }
+
+        public void AddFile(SharedFileObject file)
+        {
+            this.shared_files.Add(file);
+            this.files = (ushort)this.shared_files.Count;
+        }
+
+        public void RemoveFile(SharedFileObject file)
+        {
+            this.shared_files.RemoveAll(x => x.search == file.search && x.size == file.size);
+            this.files = (ushort)this.shared_files.Count;
+        }
     }
 }

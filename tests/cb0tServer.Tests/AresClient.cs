@@ -44,7 +44,7 @@ namespace cb0tServer.Tests
         /// <summary>
         /// Sends the Ares login (2) and waits for its ack (3); the name the room gave, or null when refused.
         /// </summary>
-        public string Login(string name)
+        public string Login(string name, byte features = 2)
         {
             AresDataPacket p = new AresDataPacket();
             p.WriteBytes(Guid.NewGuid().ToByteArray());
@@ -58,7 +58,7 @@ namespace cb0tServer.Tests
             p.WriteString("test client");
             p.WriteIP(((IPEndPoint)Tcp.Client.LocalEndPoint).Address);
             p.WriteIP(IPAddress.Any); // external IP
-            p.WriteByte(2); // features: browse
+            p.WriteByte(features); // 2 browse, 4 compression
             p.WriteBytes(new byte[3]); // uploads, slots, queued
             p.WriteBytes(new byte[] { 20, 1, 0 }); // age, sex, country
             p.WriteString("here", false);
