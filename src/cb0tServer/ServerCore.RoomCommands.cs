@@ -271,7 +271,7 @@ namespace cb0tServer
             "file filter: data/filefilters.xml, names of shared files",
             "join filter: data/joinfilters.xml, joining users",
             "pm filter: data/pmfilters.xml, private messages",
-            "each file: <filters><filter><trigger>..</trigger><type>..</type><args>..</args></filter>...</filters>, every value Base64 of its UTF-8 text",
+            "each file: <filters> holding <filter> items of <trigger>, <type> and <args>, each element on a line of its own, every value Base64 of its UTF-8 text",
             "",
             "word filter (trigger: text in the line, any case):",
             "censor - the line is not shown",
