@@ -29,6 +29,9 @@ namespace cb0tServer
         public static bool allow_software = true;
         public static bool allow_video = true;
         public static bool allow_linked_admins = false;
+        public static bool allow_linking = true;
+        public static bool allow_inbound_links = false;
+        public static bool link_allow_list_only = false;
         public static bool avatars = true;
         public static bool can_dc = true;
         public static bool can_vc = true;

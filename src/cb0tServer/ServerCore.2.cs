@@ -41,6 +41,7 @@ namespace cb0tServer
             Bans.LoadBans();
             Captcha.LoadGuids();
             RangeBans.LoadBans();
+            LinkAllowList.Load();
             Whowas.Clear();
             Topics.LoadTopics();
             UrlTag.LoadUrlTag();

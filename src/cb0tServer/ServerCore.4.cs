@@ -297,6 +297,8 @@ namespace cb0tServer
                                         lines.Add( "\u000314" + "#unlink  ->  cancel room link session" );
                                 if ( userobj.level >= CommandLevels.GetLevel( CommandLevels.LevelCodes.linkinfo ) )
                                         lines.Add( "\u000314" + "#linkinfo  ->  display linked room's information" );
+                                if ( userobj.level >= CommandLevels.GetLevel( CommandLevels.LevelCodes.kill ) )
+                                        lines.Add( "\u000314" + "#linkadmin <command> <name> [args]  ->  kill, ban, muzzle, unmuzzle, kiddy, unkiddy, lower, unlower or move a linked user" );
                                 if ( userobj.level >= CommandLevels.GetLevel( CommandLevels.LevelCodes.redirect ) )
                                         lines.Add( "\u000314" + "#redirect <user_id> <hashlink>  ->  redirect a user to a different chatroom" );
 
@@ -360,6 +362,10 @@ namespace cb0tServer
 				lines.Add( "\u000314" + "#cloak <on | off>  ->  enable so only hosts can see you on the userlist" );
 
 				lines.Add( "\u000314" + "#pmroom <message>  ->  send a pm message to everyone in the room" );
+
+				lines.Add( "\u000314" + "#addlinkallow <hashlink>  ->  let a room link to yours" );
+				lines.Add( "\u000314" + "#remlinkallow <room name>  ->  remove a room from the link allow list" );
+				lines.Add( "\u000314" + "#listlinkallow  ->  list the rooms that may link to yours" );
 
 				lines.Add( "\u000314" + "#history <on | off>  ->  enable or disable the chat history feature" );
                         }

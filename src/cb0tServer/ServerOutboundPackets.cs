@@ -61,5 +61,35 @@ namespace cb0tServer
         public static byte[] UserListItemPacket(UserObject userobj) { return null; }
         public static byte[] UserListItemPacket(UserObject userobj, bool link) { return null; }
         public static byte[] VoiceChatUserSupport(UserObject userobj) { return null; }
+
+        // 0x78: an admin here asks the linked room to run a command on one of its users
+        public static byte[] LinkAdminCommand(string admin_name, string target, string command, string args)
+        {
+            AresDataPacket p = new AresDataPacket();
+            p.WriteString(admin_name);
+            p.WriteString(target);
+            p.WriteString(command);
+            p.WriteString(args, false);
+            return p.ToAresPacket(0x78);
+        }
+
+        public static byte[] LinkErrorPacket(byte error)
+        {
+            AresDataPacket p = new AresDataPacket();
+            p.WriteByte(error);
+            return p.ToAresPacket(0x66);
+        }
+
+        // The link login (0x64) of a dialling room and the acceptance (0x71) that answers it: this room's
+        // port, the link protocol version, its room-0 user count and its name, as ProcessLinkPacket reads 0x71.
+        public static byte[] LinkLoginPacket(byte id)
+        {
+            AresDataPacket p = new AresDataPacket();
+            p.WriteInt16(CoreSettings.room_port);
+            p.WriteInt16(Ares.ServerComponents.LinkClient.protocol_version);
+            p.WriteInt16(UserPool.UserCountForLinking());
+            p.WriteString(CoreSettings.room_name, false);
+            return p.ToAresPacket(id);
+        }
     }
 }

@@ -8,10 +8,15 @@ using cb0tServer;
 
 namespace Ares.ServerComponents
 {
+    /// <summary>
+    /// The room link session: the socket to the linked room, its queues and the linked room's users.
+    /// </summary>
     internal class LinkClient
     {
+        public const ushort protocol_version = 0x0BE1;
+
         public bool Connected;
-        public List<byte> inbound_buffer;
+        public List<byte> inbound_buffer = new List<byte>();
         public int last_update_received_time;
         public int last_update_sent_time;
         public bool logged_in;
@@ -20,26 +25,192 @@ namespace Ares.ServerComponents
         public int session_spawn_time;
         public Socket socket;
         public int zeros;
-        public bool AddNewLinkedUser(LinkedUserObject user) { return false; }
-        public void AddReceivedBytes(byte[] data) { }
-        public void Disconnect() { }
-        public void DispatchOutboundPackets() { }
-        public LinkedUserObject[] GetLinkedUsers() { return null; }
-        public byte[] GetReceivedBytes() { return null; }
-        public LinkedUserObject GetUser(string name) { return null; }
-        public bool IsLinking() { return false; }
-        public bool IsSet() { return false; }
-        public void PartAndDisconnect() { }
-        public string RemoveLinkedUser(string name) { return null; }
-        public void RemoveReceivedBytes(ushort count) { }
-        public void SendOutboundPacket(byte[] data) { }
-        public void SetRoomInfo() { }
+        public ChannelListItem room;
+
+        private IPAddress ip;
+        private ushort port;
+        private List<byte[]> outbound_packets = new List<byte[]>();
+        private List<LinkedUserObject> users = new List<LinkedUserObject>();
+
+        public LinkClient() { }
+
+        // dials the room and queues the link login; ServiceLinkSocket polls the connect
+        public LinkClient(ChannelListItem target, int time)
+        {
+            this.mode = DialMode.Connect;
+            this.ip = target.externalIp;
+            this.port = target.port;
+            this.room_name = target.name;
+            this.session_spawn_time = this.last_update_received_time = this.last_update_sent_time = time;
+            this.socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            this.socket.Blocking = false;
+
+            try { this.socket.Connect(new IPEndPoint(this.ip, this.port)); }
+            catch { }
+
+            this.SendOutboundPacket(ServerOutboundPackets.LinkLoginPacket(0x64));
+        }
+
+        // a room that dialled this one; port is the one its link login gave
+        public LinkClient(Socket socket, ushort port, int time)
+        {
+            this.mode = DialMode.Accept;
+            this.socket = socket;
+            this.Connected = true;
+            this.ip = ((IPEndPoint)socket.RemoteEndPoint).Address;
+            this.port = port;
+            this.session_spawn_time = this.last_update_received_time = this.last_update_sent_time = time;
+        }
+
+        public bool AddNewLinkedUser(LinkedUserObject user)
+        {
+            if (this.GetUser(user.name) != null)
+                return false;
+
+            this.users.Add(user);
+            return true;
+        }
+
+        public void AddReceivedBytes(byte[] data)
+        {
+            this.inbound_buffer.AddRange(data);
+        }
+
+        public void Disconnect()
+        {
+            if (this.socket != null)
+            {
+                try
+                {
+                    this.socket.Blocking = true;
+                    this.socket.SendTimeout = 1000;
+                    this.DispatchOutboundPackets();
+                    this.socket.Shutdown(SocketShutdown.Both);
+                }
+                catch { }
+
+                try { this.socket.Close(); }
+                catch { }
+            }
+
+            this.socket = null;
+            this.Connected = false;
+            this.logged_in = false;
+            this.users.Clear();
+            this.inbound_buffer.Clear();
+            lock (this.outbound_packets)
+                this.outbound_packets.Clear();
+        }
+
+        public void DispatchOutboundPackets()
+        {
+            lock (this.outbound_packets)
+            {
+                while (this.outbound_packets.Count > 0)
+                {
+                    try
+                    {
+                        SocketError error;
+                        int sent = this.socket.Send(this.outbound_packets[0], 0, this.outbound_packets[0].Length, SocketFlags.None, out error);
+
+                        if (sent == 0)
+                            return;
+
+                        if (sent < this.outbound_packets[0].Length)
+                        {
+                            byte[] rest = new byte[this.outbound_packets[0].Length - sent];
+                            Array.Copy(this.outbound_packets[0], sent, rest, 0, rest.Length);
+                            this.outbound_packets[0] = rest;
+                            return;
+                        }
+
+                        Stats.BytesSent += (ulong)sent;
+                        this.outbound_packets.RemoveAt(0);
+                    }
+                    catch
+                    {
+                        return;
+                    }
+                }
+            }
+        }
+
+        public LinkedUserObject[] GetLinkedUsers()
+        {
+            return this.users.ToArray();
+        }
+
+        public byte[] GetReceivedBytes()
+        {
+            if (this.inbound_buffer.Count < 3)
+                return null;
+
+            return this.inbound_buffer.ToArray();
+        }
+
+        public LinkedUserObject GetUser(string name)
+        {
+            return this.users.Find(x => x.name == name);
+        }
+
+        public bool IsLinking()
+        {
+            return this.Connected && this.logged_in;
+        }
+
+        public bool IsSet()
+        {
+            return this.socket != null;
+        }
+
+        // room 0 loses the linked users it shows, then the session ends
+        public void PartAndDisconnect()
+        {
+            foreach (LinkedUserObject user in this.users)
+            {
+                if (user.visible)
+                {
+                    UserPool.RemoveLinkIgnore(user.name);
+                    UserPool.Broadcast(0, ServerOutboundPackets.LinkPartPacket(user.name));
+                    SCASPool.Broadcast(SCASOutboundPackets.LinkPartedItem(user.name));
+                }
+            }
+
+            this.Disconnect();
+        }
+
+        public string RemoveLinkedUser(string name)
+        {
+            LinkedUserObject user = this.GetUser(name);
+
+            if (user == null)
+                return null;
+
+            this.users.Remove(user);
+            return user.name;
+        }
+
+        public void RemoveReceivedBytes(ushort count)
+        {
+            this.inbound_buffer.RemoveRange(0, count);
+        }
+
+        public void SendOutboundPacket(byte[] data)
+        {
+            lock (this.outbound_packets)
+                this.outbound_packets.Add(data);
+        }
+
+        // the linked room as a channel list item, once its name is known (#linkhash, #linkinfo)
+        public void SetRoomInfo()
+        {
+            this.room = new ChannelListItem(this.room_name, String.Empty, this.port, 0, this.ip, IPAddress.Any);
+        }
 
         public enum DialMode
         {
             Connect,
-            Listen,
-            None
+            Accept
         }
     }
 }
