@@ -40,8 +40,14 @@ namespace cb0tServer
         public static bool clear_ban_enabled = false;
         public static int clear_ban_interval = 24;
         public static int dint = 30;
+        public static string password1 = "";
+        public static string password2 = "";
+        public static string password3 = "";
+        public static string password4 = "";
         public static int clients_per_ip = 5;
         public static int flood_limit = 15;
+        public static string server_list_url = "http://serverlist.example/servers.txt";
+        public static bool autostart = false;
 
         public static void Load()
         {
