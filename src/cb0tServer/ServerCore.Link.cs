@@ -26,22 +26,23 @@ namespace cb0tServer
             return true;
         }
 
-        // a linked user's public text or emote passes the room's word filter: replace rewrites, censor drops
+        // a linked user's public text or emote passes the room's word filter: the rules that stop a local
+        // user's text (censor; kill, ban and muzzle for non-admins) drop it, replace rewrites it
         private string LinkFilterText(LinkedUserObject user, string text)
         {
-            if (!Settings.filter || user.admin)
+            if (!Settings.filter)
                 return text;
 
             foreach (FilterItem item in WordFilters.GetFilters())
             {
-                if (text.ToUpper().IndexOf(item.trigger.ToUpper()) == -1)
+                if (Helpers.StripColors(text).ToUpper().IndexOf(item.trigger.ToUpper()) == -1)
                     continue;
 
-                if (item.type == "censor")
+                if (item.type == "censor" || (!user.admin && (item.type == "kill" || item.type == "ban" || item.type == "muzzle")))
                     return String.Empty;
 
                 if (item.type == "replace")
-                    text = Regex.Replace(text, Regex.Escape(item.trigger), item.args, RegexOptions.IgnoreCase);
+                    text = Regex.Replace(text, Regex.Escape(item.trigger), item.args.Replace("$", "$$"), RegexOptions.IgnoreCase);
             }
 
             return text;
@@ -54,11 +55,7 @@ namespace cb0tServer
             ushort vroom;
 
             if (target == null || target.host)
-            {
-                link_client.SendOutboundPacket(ServerOutboundPackets.LinkDataToTarget(admin.name,
-                    ServerOutboundPackets.AnnoucePacket("\x000314room link: no such user in " + CoreSettings.room_name)));
-                return;
-            }
+                command = String.Empty; // refused below
 
             switch (command)
             {
@@ -122,7 +119,7 @@ namespace cb0tServer
 
                 default:
                     link_client.SendOutboundPacket(ServerOutboundPackets.LinkDataToTarget(admin.name,
-                        ServerOutboundPackets.AnnoucePacket("\x000314room link: " + CoreSettings.room_name + " does not take #" + command + " " + args)));
+                        ServerOutboundPackets.AnnoucePacket("\x000314room link: refused in " + CoreSettings.room_name)));
                     return;
             }
 

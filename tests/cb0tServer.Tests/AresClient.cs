@@ -46,6 +46,14 @@ namespace cb0tServer.Tests
         /// </summary>
         public string Login(string name, byte features = 2)
         {
+            SendLogin(name, features);
+            AresDataPacket ack = WaitFor(3);
+            return ack == null ? null : ack.ReadString();
+        }
+
+        // the login alone, for tests that read what comes instead of the ack
+        public void SendLogin(string name, byte features = 2)
+        {
             AresDataPacket p = new AresDataPacket();
             p.WriteBytes(Guid.NewGuid().ToByteArray());
             p.WriteInt16(0); // files
@@ -63,8 +71,6 @@ namespace cb0tServer.Tests
             p.WriteBytes(new byte[] { 20, 1, 0 }); // age, sex, country
             p.WriteString("here", false);
             Send(2, p.ToByteArray());
-            AresDataPacket ack = WaitFor(3);
-            return ack == null ? null : ack.ReadString();
         }
 
         /// <summary>

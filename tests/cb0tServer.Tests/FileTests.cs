@@ -141,7 +141,7 @@ namespace cb0tServer.Tests
         }
 
         // type, size, name length, name, then the metadata: a 20-byte hash and the title.
-        private static byte[] File(byte type, string name)
+        internal static byte[] File(byte type, string name)
         {
             AresDataPacket p = new AresDataPacket();
             byte[] bytes = Encoding.UTF8.GetBytes(name);
@@ -167,7 +167,7 @@ namespace cb0tServer.Tests
             return p.ToByteArray();
         }
 
-        private static byte[] Browse(ushort ident, byte type, string name)
+        internal static byte[] Browse(ushort ident, byte type, string name)
         {
             AresDataPacket p = new AresDataPacket();
             p.WriteInt16(ident);
