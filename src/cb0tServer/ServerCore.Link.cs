@@ -156,7 +156,7 @@ namespace cb0tServer
             }
 
             UserPool.Users[client.id] = new UserObject();
-            link_client = new LinkClient(client.socket, port, time_now);
+            link_client = new LinkClient(client, port, time_now);
             link_client.SendOutboundPacket(ServerOutboundPackets.LinkLoginPacket(0x71));
             ProcessLinkPacket(0x71, new AresDataPacket(login));
         }

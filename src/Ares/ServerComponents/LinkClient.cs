@@ -29,7 +29,7 @@ namespace Ares.ServerComponents
 
         private IPAddress ip;
         private ushort port;
-        private List<byte[]> outbound_packets = new List<byte[]>();
+        private UserObject session = new UserObject(); // queues, sends and closes for the socket as for a user
         private List<LinkedUserObject> users = new List<LinkedUserObject>();
 
         public LinkClient() { }
@@ -48,16 +48,19 @@ namespace Ares.ServerComponents
             try { this.socket.Connect(new IPEndPoint(this.ip, this.port)); }
             catch { }
 
+            this.session.socket = this.socket;
+
             this.SendOutboundPacket(ServerOutboundPackets.LinkLoginPacket(0x64));
         }
 
-        // a room that dialled this one; port is the one its link login gave
-        public LinkClient(Socket socket, ushort port, int time)
+        // a room that dialled this one, with the session its link login came on and the port it gave
+        public LinkClient(UserObject client, ushort port, int time)
         {
             this.mode = DialMode.Accept;
-            this.socket = socket;
+            this.session = client;
+            this.socket = client.socket;
             this.Connected = true;
-            this.ip = ((IPEndPoint)socket.RemoteEndPoint).Address;
+            this.ip = client.physical_ip;
             this.port = port;
             this.session_spawn_time = this.last_update_received_time = this.last_update_sent_time = time;
         }
@@ -78,61 +81,17 @@ namespace Ares.ServerComponents
 
         public void Disconnect()
         {
-            if (this.socket != null)
-            {
-                try
-                {
-                    this.socket.Blocking = true;
-                    this.socket.SendTimeout = 1000;
-                    this.DispatchOutboundPackets();
-                    this.socket.Shutdown(SocketShutdown.Both);
-                }
-                catch { }
-
-                try { this.socket.Close(); }
-                catch { }
-            }
-
+            this.session.Disconnect();
             this.socket = null;
             this.Connected = false;
             this.logged_in = false;
             this.users.Clear();
             this.inbound_buffer.Clear();
-            lock (this.outbound_packets)
-                this.outbound_packets.Clear();
         }
 
         public void DispatchOutboundPackets()
         {
-            lock (this.outbound_packets)
-            {
-                while (this.outbound_packets.Count > 0)
-                {
-                    try
-                    {
-                        SocketError error;
-                        int sent = this.socket.Send(this.outbound_packets[0], 0, this.outbound_packets[0].Length, SocketFlags.None, out error);
-
-                        if (sent == 0)
-                            return;
-
-                        if (sent < this.outbound_packets[0].Length)
-                        {
-                            byte[] rest = new byte[this.outbound_packets[0].Length - sent];
-                            Array.Copy(this.outbound_packets[0], sent, rest, 0, rest.Length);
-                            this.outbound_packets[0] = rest;
-                            return;
-                        }
-
-                        Stats.BytesSent += (ulong)sent;
-                        this.outbound_packets.RemoveAt(0);
-                    }
-                    catch
-                    {
-                        return;
-                    }
-                }
-            }
+            this.session.DispatchOutboundPackets();
         }
 
         public LinkedUserObject[] GetLinkedUsers()
@@ -197,8 +156,7 @@ namespace Ares.ServerComponents
 
         public void SendOutboundPacket(byte[] data)
         {
-            lock (this.outbound_packets)
-                this.outbound_packets.Add(data);
+            this.session.SendOutboundPacket(data);
         }
 
         // the linked room as a channel list item, once its name is known (#linkhash, #linkinfo)
