@@ -43,6 +43,12 @@ namespace cb0tServer
                 return;
             }
 
+            if (id == 0x64 && !client.logged_in) // the link login of a room dialling this one
+            {
+                this.OnLinkLogin(client, packet);
+                return;
+            }
+
             if (!client.logged_in)
                 return;
 
