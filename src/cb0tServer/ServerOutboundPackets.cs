@@ -488,7 +488,6 @@ namespace cb0tServer
             p.WriteIP(userobj.local_ip);
             p.WriteByte(userobj.browse ? (byte)1 : (byte)0);
             p.WriteByte(userobj.admin ? (byte)1 : (byte)0);
-            p.WriteString(userobj.version);
             p.WriteByte(userobj.age);
             p.WriteByte(userobj.sex);
             p.WriteByte(userobj.location);

@@ -126,7 +126,8 @@ namespace cb0tServer.Tests
                     using (AresClient bu = Client("127.0.0.3", b.Room.Port, "l4b"))
                     {
                         Assert.True(bu.WaitUser(30, "l4a"));
-                        Assert.True(a.WaitUser(20, "l4b"));
+                        // a linked user joins with its age where an Ares client reads it
+                        Assert.NotNull(a.WaitFor(20, p => { p.SkipBytes(19); return p.ReadString() == "l4b" && p.ReadBytes(7)[6] == 20; }));
 
                         bu.SendText(10, "hello from b");
                         Assert.True(a.WaitFrom(10, "l4b", "hello from b"));
