@@ -46,8 +46,7 @@ namespace sb0t_winGUI
                 this.StopAll();
             else
             {
-                if (this.server == null)
-                    this.server = new ServerCore();
+                this.server = new ServerCore();
 
                 this.server.Init();
                 this.room_running = true;
