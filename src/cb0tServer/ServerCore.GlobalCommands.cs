@@ -57,6 +57,10 @@ namespace cb0tServer
                     Reply(userobj, in_main, "\x000314Your id is " + userobj.id);
                     return true;
 
+                case "\x0001ping\x0001": // the target's client answers the PING of #ping below in a PM to the bot
+                    UserPool.BroadcastPingReply(userobj, DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond);
+                    return true;
+
                 case "help":
                 case "pmhelp":
                     OnHelp(userobj, command == "help");
@@ -105,10 +109,6 @@ namespace cb0tServer
                         userobj.pings.Add(ping);
                         target.SendOutboundPacket(ServerOutboundPackets.PMPacket(CoreSettings.room_bot, "\x0001PING\x0001"));
                     }
-                    return true;
-
-                case "\x0001ping\x0001": // the target's client answers the PING above in a PM to the bot
-                    UserPool.BroadcastPingReply(userobj, DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond);
                     return true;
 
                 case "quote":

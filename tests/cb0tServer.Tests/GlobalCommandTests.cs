@@ -94,13 +94,16 @@ namespace cb0tServer.Tests
         [Fact]
         public void PingIsAnsweredByTheTargetsClient()
         {
-            using (AresClient a = Client("127.0.0.2", "g4 a"))
+            using (AresClient a = Client("127.0.0.1", "g4 a"))
             using (AresClient b = Client("127.0.0.3", "g4 b"))
             {
+                Settings.general = false; // a host pings; b's client answers all the same
                 a.SendText(10, "#ping " + Id("g4 b"));
-                Assert.True(BotSays(b, "\x0001PING\x0001"));
+                bool asked = BotSays(b, "\x0001PING\x0001");
                 b.SendText(25, CoreSettings.room_bot, "\x0001PING\x0001");
-                Assert.True(a.WaitAnnounce("g4 b ping replied in "));
+                bool replied = a.WaitAnnounce("g4 b ping replied in ");
+                Settings.general = true;
+                Assert.True(asked && replied);
                 Assert.Empty(UserPool.GetUserByName("g4 a").pings);
             }
         }
