@@ -85,6 +85,12 @@ namespace cb0tServer
 
                 case "hostcbans":
                     Bans.ClearBans();
+                    RangeBans.ClearBans();
+                    Muzzles.ClearMuzzles();
+
+                    foreach (UserObject c in UserPool.Users)
+                        c.muzzled = false;
+
                     AdminLog.WriteLine(userobj.name + " hostcleared the ban list", true);
                     break;
 
