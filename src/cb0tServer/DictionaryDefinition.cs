@@ -23,6 +23,7 @@ namespace cb0tServer
             }
             this.vroom = vroom;
             this.query = query;
+            busy = true;
             // The word and room are kept in fields because the thread entry point takes no
             // arguments.
             thread = new Thread(Work);
@@ -35,10 +36,10 @@ namespace cb0tServer
         internal static string removeEntities(string str) { 
             string s = str;
             s = s.Replace("&quot;", "\"");
-            s = s.Replace("&amp;", "&");
             s = s.Replace("&#160;", " ");
             s = s.Replace("&lt;", "<");
             s = s.Replace("&gt;", ">");
+            s = s.Replace("&amp;", "&");
             return s;
         }
 
@@ -57,11 +58,12 @@ namespace cb0tServer
         void Work()
         {
             busy = true;
+            StreamReader reader = null;
 
             try
             {
                 // create a stream reader to read the contents of the web url
-                StreamReader reader = new StreamReader(
+                reader = new StreamReader(
                     WebRequest.Create("http://www.thefreedictionary.com/" + Uri.EscapeDataString(query)).GetResponse().GetResponseStream() // reade form this source
                     );
 
@@ -97,7 +99,7 @@ namespace cb0tServer
                             txt = removeEntities(removeHtml(txt));
                             // This drops a leading one-character numbering such as "1. " and keeps
                             // the text after the dot.
-                            if (txt.Substring(1).StartsWith(". "))
+                            if (txt.Length > 0 && txt.Substring(1).StartsWith(". "))
                                 txt = txt.Substring(txt.IndexOf(". ") + 1);
 
                             if (txt.Length > 0)
@@ -125,7 +127,7 @@ namespace cb0tServer
                                 break;
                             string txt = line.Substring(0, end);
                             txt = removeEntities(removeHtml(txt));
-                            if (txt.Substring(1).StartsWith(". "))
+                            if (txt.Length > 0 && txt.Substring(1).StartsWith(". "))
                                 txt = txt.Substring(txt.IndexOf(". ") + 1);
 
                             if (txt.Length > 0)
@@ -166,6 +168,8 @@ namespace cb0tServer
             catch
             {
                 // no internet or our api failed
+                if (reader != null) reader.Close();
+                UserPool.Broadcast(vroom, ServerOutboundPackets.AnnoucePacket("Unable to find a dictionary definition for " + query + "!"));
             }
             // This runs after the catch as well, so a failed request still frees the instance for
             // the next query.

@@ -245,10 +245,11 @@ namespace cb0tServer
                         }
                         else
                         {
-                            if (sType == 0x08) { sType = 0x00; }
+                            byte fType = sType;
+                            if (fType == 0x08) { fType = 0x00; }
                             for (int i = 0; i < sfobjs.Length; i++)
                             {
-                                if (sfobjs[i].type == sType && sfobjs[i].search.IndexOf(searchString) > -1)
+                                if (sfobjs[i].type == fType && sfobjs[i].search.IndexOf(searchString) > -1)
                                 {
                                     byte[] outp = ServerOutboundPackets.SearchItemPacket(ident, user, sfobjs[i]);
                                     if (userobj.supports_compression)

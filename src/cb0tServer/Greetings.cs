@@ -78,9 +78,10 @@ namespace cb0tServer
             // swallowed, and items read before it stay loaded.
             messages = new List<string>();
             pos = 0;
+            FileStream fs = null;
             try
             {
-                FileStream fs = new FileStream(RunOnceFileUpdater.sbotpath + "data/greets.xml", FileMode.Open);
+                fs = new FileStream(RunOnceFileUpdater.sbotpath + "data/greets.xml", FileMode.Open);
                 XmlReader ioreader = XmlReader.Create(new StreamReader(fs));
                 ioreader.MoveToContent();
                 ioreader.ReadSubtree().ReadToFollowing("greetmessages");
@@ -97,7 +98,7 @@ namespace cb0tServer
                 fs.Close();
                 
             }
-            catch { }
+            catch { if (fs != null) fs.Close(); }
         }
         /// <summary>
         /// Rewrites the whole file on every change. Text is stored as Base64 of its UTF-8 bytes so
@@ -105,11 +106,12 @@ namespace cb0tServer
         /// </summary>
         static void Save()
         {
+            XmlWriter textWriter = null;
             try
             {
                 XmlWriterSettings settings = new XmlWriterSettings();
                 settings.Indent = true;
-                XmlWriter textWriter = XmlWriter.Create(RunOnceFileUpdater.sbotpath + "data/greets.xml", settings);
+                textWriter = XmlWriter.Create(RunOnceFileUpdater.sbotpath + "data/greets.xml", settings);
                 textWriter.WriteStartDocument();
                 textWriter.WriteStartElement("greetmessages");
 
@@ -126,7 +128,11 @@ namespace cb0tServer
                 textWriter.Flush();
                 textWriter.Close();
             }
-            catch { }
+            catch
+            {
+                try { if (textWriter != null) textWriter.Close(); }
+                catch { }
+            }
         }
     }
 }

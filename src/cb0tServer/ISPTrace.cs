@@ -36,6 +36,7 @@ namespace cb0tServer
             this.name = query.name;
 
             //start the query
+            busy = true;
             this.thread = new Thread(new ThreadStart(this.Work));
             this.thread.Start();
         }
@@ -56,6 +57,7 @@ namespace cb0tServer
             this.name = ip;
             
             //start the query
+            busy = true;
             this.thread = new Thread(new ThreadStart(this.Work));
             this.thread.Start();
         }
@@ -67,6 +69,7 @@ namespace cb0tServer
         private void Work()
         {
             busy = true;
+            WebResponse response = null;
 
             try
             {
@@ -74,7 +77,7 @@ namespace cb0tServer
                 //build the query url
                 WebRequest request = WebRequest.Create("http://geo.example/geo/?q=" + query);
 
-                WebResponse response = request.GetResponse();
+                response = request.GetResponse();
                 Stream s = response.GetResponseStream();
                 // Encoding.Default is the system's ANSI code page.
                 StreamReader sr = new StreamReader(s, Encoding.Default);
@@ -134,6 +137,7 @@ namespace cb0tServer
             }
             catch
             {
+                if (response != null) response.Close();
                 //there was an error, output to the user
                 UserPool.Broadcast(vroom, ServerOutboundPackets.AnnoucePacket("Unable to trace a result for " + name));
             }

@@ -95,9 +95,11 @@ namespace cb0tServer
                 return;
             }
 
+            FileStream fs = null;
+
             try
             {
-                FileStream fs = new FileStream(RunOnceFileUpdater.sbotpath + "data/linkallow.xml", FileMode.Open);
+                fs = new FileStream(RunOnceFileUpdater.sbotpath + "data/linkallow.xml", FileMode.Open);
                 XmlReader reader = XmlReader.Create(new StreamReader(fs));
 
                 reader.MoveToContent();
@@ -129,6 +131,7 @@ namespace cb0tServer
             }
             catch
             {
+                if (fs != null) fs.Close();
             }
         }
 

@@ -117,9 +117,10 @@ namespace cb0tServer
                 return;
             }
 
+            FileStream fs = null;
             try
             {
-                FileStream fs = new FileStream(sb0t_winGUI.RunOnceFileUpdater.sbotpath + "data/customnames.xml", FileMode.Open);
+                fs = new FileStream(sb0t_winGUI.RunOnceFileUpdater.sbotpath + "data/customnames.xml", FileMode.Open);
                 XmlReader reader = XmlReader.Create(new StreamReader(fs));
                 reader.MoveToContent();
                 // Fields are read in the order guid, name, text, ip, each Base64; this must match
@@ -143,7 +144,7 @@ namespace cb0tServer
                 fs.Close();
             }
             catch
-            { }
+            { if (fs != null) fs.Close(); }
         }
 
         private static void SaveCustomNames()

@@ -91,9 +91,11 @@ namespace cb0tServer
                 return;
             }
 
+            FileStream fs = null;
+
             try
             {
-                FileStream fs = new FileStream(RunOnceFileUpdater.sbotpath + "data/rangebans.xml", FileMode.Open);
+                fs = new FileStream(RunOnceFileUpdater.sbotpath + "data/rangebans.xml", FileMode.Open);
                 XmlReader reader = XmlReader.Create(new StreamReader(fs));
 
                 reader.MoveToContent();
@@ -112,6 +114,7 @@ namespace cb0tServer
             }
             catch
             {
+                if (fs != null) fs.Close();
             }
         }
 

@@ -158,6 +158,7 @@ namespace cb0tServer
                                     s.Disconnect(false);
                                 }
                                 catch { }
+                                s.Close();
 
                                 break;
                             }
@@ -174,7 +175,11 @@ namespace cb0tServer
                             UserPool.Users[slot_id].last_update_time = time_now;
                         }
                         else
-                            s.Disconnect(false);
+                        {
+                            try { s.Disconnect(false); }
+                            catch { }
+                            s.Close();
+                        }
                     }
                 }
 
@@ -186,7 +191,11 @@ namespace cb0tServer
                     if ((slot_id > -1) && (((IPEndPoint)s.RemoteEndPoint).Address.Equals(IPAddress.Parse("127.0.0.1"))))
                         SCASPool.scas_items[slot_id] = new SCASObject(s, slot_id, time_now);
                     else
-                        s.Disconnect(false);
+                    {
+                        try { s.Disconnect(false); }
+                        catch { }
+                        s.Close();
+                    }
                 }
 
                 ServiceClientSockets();
@@ -431,7 +440,8 @@ namespace cb0tServer
 
                         if (type == 80)
                         {
-                            data = ZLib.Zlib.Decompress(data, false);
+                            try { data = ZLib.Zlib.Decompress(data, false); }
+                            catch { return; } // a corrupt compressed frame is dropped
                             link_client.inbound_buffer.InsertRange(0, data);
                             return;
                         }

@@ -939,7 +939,7 @@ namespace cb0tServer
 
             if (userobj.echo)
             {
-                UserPool.Broadcast(ServerOutboundPackets.EmoteTextPacket(userobj.name, userobj.echo_text));
+                UserPool.Broadcast(userobj.vroom, ServerOutboundPackets.EmoteTextPacket(userobj.name, userobj.echo_text));
                 if (userobj.vroom == 0 && link_client.IsLinking()) link_client.SendOutboundPacket(ServerOutboundPackets.EmoteTextPacket(userobj.name, userobj.echo_text));
             }
         }

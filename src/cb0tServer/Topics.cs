@@ -128,9 +128,10 @@ int m = t.Minute;
             if (!File.Exists(RunOnceFileUpdater.sbotpath + "data/topics.xml"))
                 return;
 
+            FileStream fs = null;
             try
             {
-                FileStream fs = new
+                fs = new
                     FileStream(RunOnceFileUpdater.sbotpath + "data/topics.xml", FileMode.Open);
                 XmlReader ioreader = XmlReader.Create(new StreamReader(fs));
                 ioreader.MoveToContent();
@@ -157,18 +158,19 @@ int m = t.Minute;
                 fs.Close();
 
             }
-            catch { }
+            catch { if (fs != null) fs.Close(); }
         }
         static void SaveTopics()
         {
             // Serialises writers of the file. The release comes after the catch, so a failed write
             // still frees the mutex.
             mutex.WaitOne();
+            XmlWriter textWriter = null;
             try
             {
                 XmlWriterSettings settings = new XmlWriterSettings();
                 settings.Indent = true;
-                XmlWriter textWriter = XmlWriter.Create(RunOnceFileUpdater.sbotpath + "data/topics.xml", settings);
+                textWriter = XmlWriter.Create(RunOnceFileUpdater.sbotpath + "data/topics.xml", settings);
                 textWriter.WriteStartDocument();
                 textWriter.WriteStartElement("topics");
 
@@ -186,7 +188,11 @@ int m = t.Minute;
                 textWriter.Flush();
                 textWriter.Close();
             }
-            catch { }
+            catch
+            {
+                try { if (textWriter != null) textWriter.Close(); }
+                catch { }
+            }
             mutex.ReleaseMutex();
         }
     }

@@ -22,6 +22,7 @@ namespace cb0tServer
                 return;
             this.query = query;
             this.text = text;
+            busy = true;
             thread = new Thread(Work);
             thread.Start();
             return;
@@ -42,12 +43,12 @@ namespace cb0tServer
         {
             string s = str;
             s = s.Replace("&quot;", "\"");
-            s = s.Replace("&amp;", "&");
             s = s.Replace("&#160;", " ");
             // &#39; is decoded here in addition to the entities the dictionary helper handles.
             s = s.Replace("&#39;", "'");
             s = s.Replace("&lt;", "<");
             s = s.Replace("&gt;", ">");
+            s = s.Replace("&amp;", "&");
             return s;
         }
         string GetCode()

@@ -22,9 +22,11 @@ namespace cb0tServer
                 return;
             }
 
+            FileStream fs = null;
+
             try
             {
-                FileStream fs = new FileStream(RunOnceFileUpdater.sbotpath + "data/urltag.xml", FileMode.Open);
+                fs = new FileStream(RunOnceFileUpdater.sbotpath + "data/urltag.xml", FileMode.Open);
                 XmlReader reader = XmlReader.Create(new StreamReader(fs));
 
                 reader.MoveToContent();
@@ -43,7 +45,7 @@ namespace cb0tServer
                 fs.Flush();
                 fs.Close();
             }
-            catch { }
+            catch { if (fs != null) fs.Close(); }
         }
 
         public static void SaveUrlTag()

@@ -67,7 +67,7 @@ namespace cb0tServer
         {
             foreach (UserObject usr in Users)
                 if (usr.IsSet())
-                    if (userobj.logged_in)
+                    if (usr.logged_in)
                         if (usr.vroom == userobj.vroom)
                             if (usr.supports_custom_emotes)
                                 foreach (CustomEmoteItem emote in usr.custom_emotes)
@@ -357,8 +357,8 @@ namespace cb0tServer
         }
 
         /// <summary>
-        /// Makes 22 draws (a = 0 to 21) of a slot index from 0 to highest_id - 1 and returns the
-        /// first logged-in user hit, else userobj. With highest id 10 the draws cover slots 0 to 9.
+        /// Makes 22 draws (a = 0 to 21) of a slot index from 0 to highest_id and returns the
+        /// first logged-in user hit, else userobj. With highest id 10 the draws cover slots 0 to 10.
         /// With highest_id 0 every draw is slot 0.
         /// </summary>
         public static UserObject RandomUser(UserObject userobj)
@@ -374,7 +374,7 @@ namespace cb0tServer
 
             for (int a = 0; a <= 21; a++)
             {
-                int id = (int)Math.Floor(UserPool.rnd.NextDouble() * highest_id);
+                int id = (int)Math.Floor(UserPool.rnd.NextDouble() * (highest_id + 1));
                 // Users is indexed by id here, which relies on a user's id matching its slot
                 // index.
                 if (UserPool.Users[id].IsSet())
@@ -402,7 +402,7 @@ namespace cb0tServer
 
             for (int a = 0; a <= 21; a++)
             {
-                int id = (int)Math.Floor(UserPool.rnd.NextDouble() * highest_id);
+                int id = (int)Math.Floor(UserPool.rnd.NextDouble() * (highest_id + 1));
                 if (UserPool.Users[id].IsSet())
                     if (UserPool.Users[id].logged_in)
                         return UserPool.Users[id];

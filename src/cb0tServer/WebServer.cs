@@ -90,6 +90,7 @@ namespace cb0tServer
                         catch
                         {
                         }
+                        socket.Close();
                     }
                     else
                     {

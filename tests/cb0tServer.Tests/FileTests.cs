@@ -40,6 +40,13 @@ namespace cb0tServer.Tests
                 Assert.Equal(2, UserPool.GetUserByName("f1 a").files);
                 b.Send(60, Search(8, "sunset"));
                 Assert.Equal(62, b.Collect(500)[0].Key);
+
+                // type 8 finds the other files (0) of every sharing user
+                ShareThree(b);
+                b.Send(60, Search(9, "", 8));
+                List<byte[]> hits = b.Collect(500).Where(f => f.Key == 61).Select(f => f.Value).ToList();
+                Assert.Equal(2, hits.Count);
+                Assert.All(hits, item => Assert.Equal(0, item[2]));
             }
         }
 
@@ -155,13 +162,13 @@ namespace cb0tServer.Tests
             return p.ToByteArray();
         }
 
-        private static byte[] Search(ushort ident, string text)
+        private static byte[] Search(ushort ident, string text, byte type = 0)
         {
             AresDataPacket p = new AresDataPacket();
             byte[] bytes = Encoding.UTF8.GetBytes(text);
             p.WriteInt16(ident);
             p.WriteByte(0);
-            p.WriteByte(0);
+            p.WriteByte(type);
             p.WriteInt16((ushort)bytes.Length);
             p.WriteBytes(bytes);
             return p.ToByteArray();

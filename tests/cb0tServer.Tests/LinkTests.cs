@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using Ares.CommonObjects;
 using Ares.PacketHandlers;
 using Xunit;
@@ -261,6 +263,24 @@ namespace cb0tServer.Tests
                 Settings.filter = false;
                 File.Delete(fixture.Folder + "data/joinfilters.xml");
                 JoinFilters.LoadFilters();
+            }
+        }
+
+        [Fact]
+        public void ACorruptCompressedFrameFromTheLinkedRoomIsDropped()
+        {
+            TcpListener room = new TcpListener(IPAddress.Loopback, ServerFixture.FreePort());
+            room.Start();
+            using (AresClient ah = Client("127.0.0.1", CoreSettings.room_port, "l10ah"))
+            {
+                ah.SendText(74, "link " + Hashlinks.EncodeHashlink(new ChannelListItem("link c", "", (ushort)((IPEndPoint)room.LocalEndpoint).Port, 0, IPAddress.Loopback, IPAddress.Any)));
+                using (Socket s = room.AcceptSocket())
+                {
+                    s.Send(new byte[] { 4, 0, 80, 1, 2, 3, 4 });
+                    Thread.Sleep(500);
+                }
+                room.Stop();
+                Assert.True(ah.WaitAnnounce("room link: disconnected"));
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using Xunit;
@@ -64,6 +65,23 @@ namespace cb0tServer.Tests
                 h.SendText(10, "#define apple");
                 Assert.True(a.WaitAnnounce("Dictionary Definition for: \u000314apple"));
                 Assert.True(a.WaitAnnounce("2.  The tree bearing this fruit."));
+
+                // a block of markup alone is skipped and the next one announced
+                TcpListener page = new TcpListener(IPAddress.Loopback, ServerFixture.FreePort());
+                page.Start();
+                IWebProxy stub = WebRequest.DefaultWebProxy;
+                WebRequest.DefaultWebProxy = new WebProxy("http://" + page.LocalEndpoint);
+                h.SendText(10, "#define pear");
+                using (TcpClient c = page.AcceptTcpClient())
+                {
+                    WebRequest.DefaultWebProxy = stub;
+                    StreamReader r = new StreamReader(c.GetStream());
+                    while (r.ReadLine().Length > 0) { }
+                    byte[] answer = System.Text.Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\n\r\n<div class=\"ds-list\"><img></div><div class=\"ds-list\">2. A sweet fruit.</div>\n");
+                    c.GetStream().Write(answer, 0, answer.Length);
+                }
+                page.Stop();
+                Assert.True(a.WaitAnnounce("1.  A sweet fruit."));
             }
         }
 
