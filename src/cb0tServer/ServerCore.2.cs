@@ -244,6 +244,13 @@ namespace cb0tServer
                             Lowers.ClearLowers();
                             PMessages.Clear();
 
+                            foreach (UserObject c in UserPool.Users)
+                            {
+                                c.muzzled = false;
+                                c.kiddied = false;
+                                c.lowered = false;
+                            }
+
                             UserPool.Broadcast(ServerOutboundPackets.AnnoucePacket(StringTemplate.GetString(131)));
                         }
                     }

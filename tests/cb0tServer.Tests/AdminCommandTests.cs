@@ -92,6 +92,16 @@ namespace cb0tServer.Tests
                     Join("127.0.0.3", "rangeuser").Dispose();
                     muzzled.SendText(10, "free again");
                     Assert.True(host.WaitFrom(10, "cbuser", "free again"));
+
+                    // the timed clear frees them too
+                    Cmd(host, "muzzle " + Id("cbuser"));
+                    Assert.True(host.WaitAnnounce("cbuser has been muzzled"));
+                    CoreSettings.clear_ban_enabled = true;
+                    CoreSettings.clear_ban_interval = 0;
+                    try { Assert.True(host.WaitAnnounce("muzzles, kiddys and lowers have been cleared")); }
+                    finally { CoreSettings.clear_ban_enabled = false; CoreSettings.clear_ban_interval = 24; }
+                    muzzled.SendText(10, "free once more");
+                    Assert.True(host.WaitFrom(10, "cbuser", "free once more"));
                 }
             }
         }
