@@ -20,14 +20,14 @@ namespace cb0tServer
     {
         private void Work()
         {
-            Int32 t2; Int32 t3;
+            Int32 last_timer; Int32 last_tor_update;
 
-            UInt32 x;
+            Int32 x;
 
-            for (x = 0; x < 700; x++)
-                UserPool.Users[(Int32)x] = new UserObject(); // wipe all user slots
-            for (x = 0; x < 20; x++)
-                SCASPool.scas_items[(Int32)x] = new SCASObject(); // wipe all scas slots
+            for (x = 0; x < UserPool.Users.Length; x++)
+                UserPool.Users[x] = new UserObject(); // wipe all user slots
+            for (x = 0; x < SCASPool.scas_items.Length; x++)
+                SCASPool.scas_items[x] = new SCASObject(); // wipe all scas slots
 
             banstats.Clear();
 
@@ -70,7 +70,7 @@ namespace cb0tServer
                 DownloadServerListWorker();
             }
 
-            main_socket = new TcpListener(new IPEndPoint(IPAddress.Any, (Int32)CoreSettings.room_port));
+            main_socket = new TcpListener(new IPEndPoint(IPAddress.Any, CoreSettings.room_port));
             try
             {
                 main_socket.Start();
@@ -81,7 +81,7 @@ namespace cb0tServer
                 return;
             }
 
-            udp_ep = new IPEndPoint(CoreSettings.UDPAddress, (Int32)CoreSettings.room_port);
+            udp_ep = new IPEndPoint(CoreSettings.UDPAddress, CoreSettings.room_port);
             try
             {
                 udp_listener = new UdpClient(udp_ep);
@@ -92,7 +92,7 @@ namespace cb0tServer
                 return;
             }
 
-            scas_socket = new TcpListener(new IPEndPoint(IPAddress.Parse("127.0.0.1"), CoreSettings.room_port + 1));
+            scas_socket = new TcpListener(new IPEndPoint(IPAddress.Loopback, CoreSettings.room_port + 1));
             try
             {
                 scas_socket.Start();
@@ -107,25 +107,25 @@ namespace cb0tServer
 
             time_now = (Int32)Helpers.UnixTime();
 
-            t2 = time_now; // 30 second timer
-            t3 = time_now - 17950; // 5 hour timer
+            last_timer = time_now; // 30 second timer
+            last_tor_update = time_now - 17950; // 5 hour timer
 
-            Int32 ts = time_now; // mute timeout check
-            Int32 tt = time_now; // room list push
-            Int32 tu = time_now; // dns, quiz and ban clearing check - 1 second
-            Int32 tv = time_now; // captcha save - 30 mins
+            Int32 last_muzzle_check = time_now; // mute timeout check
+            Int32 last_room_push = time_now; // room list push
+            Int32 last_second_tick = time_now; // dns, quiz and ban clearing check - 1 second
+            Int32 last_captcha_save = time_now; // captcha save - 30 mins
 
-            Int32 tw = time_now; // gcache save - 15 mins
+            Int32 last_gcache_save = time_now; // gcache save - 15 mins
 
-            Int32 tx = time_now; // clear texterflood and gcache expiration - 60 seconds
-            Int32 ty = time_now; // dynamic cmd timer
+            Int32 last_flood_clear = time_now; // clear texterflood and gcache expiration - 60 seconds
+            Int32 last_dynamic_timer = time_now; // dynamic cmd timer
 
-            Int32 tz = time_now; // room info - 20 minutes
+            Int32 last_room_info = time_now; // room info - 20 minutes
 
-            Int32 t5 = time_now; // clear banned list - user specified
+            Int32 last_ban_clear = time_now; // clear banned list - user specified
 
             if (WebServerSettings.enabled)
-                website.Init((Int32)WebServerSettings.port);
+                website.Init(WebServerSettings.port);
 
             while (true)
             {
@@ -188,7 +188,7 @@ namespace cb0tServer
                     Socket s = scas_socket.AcceptSocket();
                     Int32 slot_id = SCASPool.GetNextAvailableSocketId();
 
-                    if ((slot_id > -1) && (((IPEndPoint)s.RemoteEndPoint).Address.Equals(IPAddress.Parse("127.0.0.1"))))
+                    if ((slot_id > -1) && (((IPEndPoint)s.RemoteEndPoint).Address.Equals(IPAddress.Loopback)))
                         SCASPool.scas_items[slot_id] = new SCASObject(s, slot_id, time_now);
                     else
                     {
@@ -206,16 +206,16 @@ namespace cb0tServer
                 if (CoreSettings.show_on_list && udp_got_servers)
                     ServiceUDPListener();
 
-                if (time_now > (ty + CoreSettings.dint))
+                if (time_now > (last_dynamic_timer + CoreSettings.dint))
                 {
-                    ty = time_now;
+                    last_dynamic_timer = time_now;
 
                     OnDynamicTimer();
                 }
 
-                if (time_now > (tu + 1))
+                if (time_now > (last_second_tick + 1))
                 {
-                    tu = time_now;
+                    last_second_tick = time_now;
 
                     foreach (UserObject client in UserPool.Users)
                         if (client.IsSet() && client.logged_in && (!client.got_dns) && (!String.IsNullOrEmpty(client.dns_value)))
@@ -233,9 +233,9 @@ namespace cb0tServer
                         clr_interval *= 60;
                         clr_interval *= 60;
 
-                        if ((t5 + clr_interval) < time_now)
+                        if ((last_ban_clear + clr_interval) < time_now)
                         {
-                            t5 = time_now;
+                            last_ban_clear = time_now;
 
                             Muzzles.ClearMuzzles();
                             Bans.ClearBans();
@@ -256,41 +256,41 @@ namespace cb0tServer
                     }
                 }
 
-                if (time_now > (t2 + 30))
+                if (time_now > (last_timer + 30))
                 {
-                    t2 = time_now;
+                    last_timer = time_now;
 
                     OnTimer();
                 }
 
-                if (time_now > (t3 + 18000))
+                if (time_now > (last_tor_update + 18000))
                 {
-                    t3 = time_now;
+                    last_tor_update = time_now;
                     tor.Update();
                 }
 
-                if (time_now > (ts) && (Settings.mtimeout > 0))
+                if (time_now > (last_muzzle_check) && (Settings.mtimeout > 0))
                 {
-                    ts = time_now;
+                    last_muzzle_check = time_now;
                     Muzzles.CheckTimeouts();
                 }
 
-                if (time_now > (tz + 1200))
+                if (time_now > (last_room_info + 1200))
                 {
-                    tz = time_now;
+                    last_room_info = time_now;
                     if (Settings.room_info)
                         OnRoomInfo();
                 }
 
-                if (time_now > (tv + 1800))
+                if (time_now > (last_captcha_save + 1800))
                 {
-                    tv = time_now;
+                    last_captcha_save = time_now;
                     Captcha.SaveGuids();
                 }
 
-                if (time_now > (tt))
+                if (time_now > (last_room_push))
                 {
-                    tt = time_now;
+                    last_room_push = time_now;
 
                     if (CoreSettings.show_on_list)
                     {
@@ -306,9 +306,9 @@ namespace cb0tServer
                     }
                 }
 
-                if (time_now > tx + 60)
+                if (time_now > last_flood_clear + 60)
                 {
-                    tx = time_now;
+                    last_flood_clear = time_now;
 
                     Helpers.ClearTextFloods();
 
@@ -319,9 +319,9 @@ namespace cb0tServer
                     }
                 }
 
-                if (time_now > (tw + 900))
+                if (time_now > (last_gcache_save + 900))
                 {
-                    tw = time_now;
+                    last_gcache_save = time_now;
 
                     if (CoreSettings.show_on_list)
                     {
@@ -348,7 +348,7 @@ namespace cb0tServer
         private void ServiceLinkSocket()
         {
             // first, need to check if we're connected..
-            if (((Byte)link_client.mode == (Byte)LinkClient.DialMode.Connect) && (!link_client.Connected))
+            if ((link_client.mode == LinkClient.DialMode.Connect) && (!link_client.Connected))
             {
                 if (time_now > (link_client.session_spawn_time + 15))
                 {
@@ -466,12 +466,12 @@ namespace cb0tServer
                                     UserPool.Broadcast(ServerOutboundPackets.AnnoucePacket("\u000314link error: malicious packet detected! [type " + type + "]"));
                                     UserPool.Broadcast(ServerOutboundPackets.AnnoucePacket("\u000314room link: disconnected"));
                                     UserPool.Broadcast(ServerOutboundPackets.AnnoucePacket("JIT: " + e.Source + ": " + e.Message));
-                                    StringBuilder l = new StringBuilder();
+                                    StringBuilder packet_data = new StringBuilder();
 
                                     foreach (Byte i in data)
-                                        l.Append(i + " ");
+                                        packet_data.Append(i + " ");
 
-                                    UserPool.Broadcast(ServerOutboundPackets.AnnoucePacket("packet data: " + l.ToString()));
+                                    UserPool.Broadcast(ServerOutboundPackets.AnnoucePacket("packet data: " + packet_data.ToString()));
                                 }
                             }
                         }
