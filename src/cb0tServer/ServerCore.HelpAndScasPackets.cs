@@ -449,14 +449,14 @@ namespace cb0tServer
                                 case 11:
                                 {
                                         // Case 11 sets a topic for one user, found by id.
-                                        UInt16 id2 = packet.ReadInt16();
+                                        UInt16 user_id = packet.ReadInt16();
 
 			                string topic = packet.ReadString();
 
                                         // An unknown or departed user id returns null, and the
                                         // topic is then dropped without notice to the control
                                         // client.
-                                        UserObject userobj = UserPool.GetUserById( id2 );
+                                        UserObject userobj = UserPool.GetUserById( user_id );
 
 					if ( userobj != null )
 					{
@@ -471,11 +471,11 @@ namespace cb0tServer
                                         // Case 12 passes the number straight to the Topics
                                         // overload with no user lookup. Case 13 below sets it with
                                         // no target at all.
-                                        UInt16 id2 = packet.ReadInt16();
+                                        UInt16 vroom = packet.ReadInt16();
 
                                         string topic = packet.ReadString();
 
-                                        Topics.SetVirtualTopic( id2, topic );
+                                        Topics.SetVirtualTopic( vroom, topic );
 
                                         break;
                                 }
@@ -496,11 +496,11 @@ namespace cb0tServer
 				// the number. Case 23 goes to everyone.
 				case 21:
 				{
-					UInt16 id2 = packet.ReadInt16();
+					UInt16 user_id = packet.ReadInt16();
 					string title = packet.ReadString();
 					string url = packet.ReadString();
 
-					UserObject userobj = UserPool.GetUserById( id2 );
+					UserObject userobj = UserPool.GetUserById( user_id );
 
 					if ( userobj != null )
 					{
@@ -513,11 +513,11 @@ namespace cb0tServer
 				// The title is read before the url, the same order as in case 21.
 				case 22:
 				{
-					UInt16 id2 = packet.ReadInt16();
+					UInt16 vroom = packet.ReadInt16();
 					string title = packet.ReadString();
 					string url = packet.ReadString();
 
-					UserPool.Broadcast( id2, ServerOutboundPackets.UrlPacket( title, url ) );
+					UserPool.Broadcast( vroom, ServerOutboundPackets.UrlPacket( title, url ) );
 
 					break;
 				}
@@ -573,11 +573,11 @@ namespace cb0tServer
                                 // not resolve.
                                 case 34:
                                 {
-                                        UInt16 id2 = packet.ReadInt16();
+                                        UInt16 user_id = packet.ReadInt16();
 
                                         string output = packet.ReadString();
 
-                                        UserObject userobj = UserPool.GetUserById( id2 );
+                                        UserObject userobj = UserPool.GetUserById( user_id );
 
 					if ( userobj != null )
 					{
@@ -591,17 +591,17 @@ namespace cb0tServer
                                 // lookup.
                                 case 33:
                                 {
-                                        UInt16 id2 = packet.ReadInt16();
+                                        UInt16 vroom = packet.ReadInt16();
 
                                         string output = packet.ReadString();
 
-                                        UserPool.Broadcast( id2, ServerOutboundPackets.AnnoucePacket( output ) );
+                                        UserPool.Broadcast( vroom, ServerOutboundPackets.AnnoucePacket( output ) );
 
                                         // Only vroom 0 is also forwarded to the linked room, and
                                         // only while the link client reports it is linking.
                                         // Announcements to any other vroom stay local, matching
                                         // the behaviour of case 30 for a whole-room announcement.
-                                        if ( id2 == 0 && link_client.IsLinking() ) link_client.SendOutboundPacket( ServerOutboundPackets.LinkAnnouncePacket( output ) );
+                                        if ( vroom == 0 && link_client.IsLinking() ) link_client.SendOutboundPacket( ServerOutboundPackets.LinkAnnouncePacket( output ) );
 
                                         break;
                                 }
@@ -611,24 +611,24 @@ namespace cb0tServer
                                 // it to a connected user.
                                 case 43:
                                 {
-					UInt16 id2 = packet.ReadInt16();
+					UInt16 vroom = packet.ReadInt16();
 
                                         string nick = packet.ReadString();
                                         string output = packet.ReadString();
 
-                                        UserPool.Broadcast( id2, ServerOutboundPackets.PublicTextPacket( nick, output ) );
+                                        UserPool.Broadcast( vroom, ServerOutboundPackets.PublicTextPacket( nick, output ) );
 
 					break;
 				}
 
                                 case 44:
                                 {
-					UInt16 id2 = packet.ReadInt16();
+					UInt16 vroom = packet.ReadInt16();
 
                                         string nick = packet.ReadString();
                                         string output = packet.ReadString();
 
-                                        UserPool.Broadcast( id2, ServerOutboundPackets.EmoteTextPacket( nick, output ) );
+                                        UserPool.Broadcast( vroom, ServerOutboundPackets.EmoteTextPacket( nick, output ) );
 
 					break;
 				}
@@ -670,12 +670,12 @@ namespace cb0tServer
                                 // sender in case 51. The group given by the number receives it.
                                 case 54:
                                 {
-                                        UInt16 id2 = packet.ReadInt16();
+                                        UInt16 vroom = packet.ReadInt16();
 
-                                        string to = packet.ReadString();
+                                        string from = packet.ReadString();
                                         string message = packet.ReadString();
 
-                                        UserPool.Broadcast( id2, ServerOutboundPackets.PMPacket( to, message ) );
+                                        UserPool.Broadcast( vroom, ServerOutboundPackets.PMPacket( from, message ) );
 
                                         break;
 				}
@@ -684,14 +684,14 @@ namespace cb0tServer
                                 // single user, and the PM is dropped if that user is not found.
                                 case 55:
                                 {
-					UInt16 id2 = packet.ReadInt16();
+					UInt16 user_id = packet.ReadInt16();
 
                                         string name = packet.ReadString();
-                                        string color = packet.ReadString();
+                                        string message = packet.ReadString();
 
-                                        UserObject userobj = UserPool.GetUserById( id2 );
+                                        UserObject userobj = UserPool.GetUserById( user_id );
 
-					if ( userobj != null ) userobj.SendOutboundPacket( ServerOutboundPackets.PMPacket( name, color ) );
+					if ( userobj != null ) userobj.SendOutboundPacket( ServerOutboundPackets.PMPacket( name, message ) );
 
 					break;
 				}

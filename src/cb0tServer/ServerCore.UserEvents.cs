@@ -629,7 +629,7 @@ namespace cb0tServer
                 linked_user.visible = true;
 
                 // broadcast a join update to avoid duplicate users
-                UserPool.Broadcast((ushort)0, ServerOutboundPackets.UpdatePacket(linked_user)); // fake a join packet
+                UserPool.Broadcast(0, ServerOutboundPackets.UpdatePacket(linked_user)); // fake a join packet
             }
             else
             {

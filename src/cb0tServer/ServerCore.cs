@@ -493,9 +493,9 @@ namespace cb0tServer
                                     {
                                         break;
                                     }
-                                    ushort unk = packet.ReadInt16();
+                                    ushort browse_id = packet.ReadInt16();
                                     ushort count = packet.ReadInt16();
-                                    target.SendOutboundPacket(ServerOutboundPackets.BrowseStartPacket(unk, count));
+                                    target.SendOutboundPacket(ServerOutboundPackets.BrowseStartPacket(browse_id, count));
                                     return;
                                 }
                             case 80:
@@ -518,17 +518,17 @@ namespace cb0tServer
                                             return;
                                         }
                                         UserObject user = UserPool.GetUserByName(nick);
-                                        AresDataPacket packet2 = new AresDataPacket(packet.ReadBytes(length));
+                                        AresDataPacket item_packet = new AresDataPacket(packet.ReadBytes(length));
                                         if (user == null)
                                         {
                                             continue;
                                         }
-                                        SharedFileObject @object = new SharedFileObject();
-                                        ushort hash_id = packet2.ReadInt16();
-                                        @object.type = packet2.ReadByte();
-                                        @object.size = packet2.ReadInt32();
-                                        @object.content = packet2.ReadBytes();
-                                        byte[] data = ServerOutboundPackets.BrowseItemPacket(hash_id, @object);
+                                        SharedFileObject item = new SharedFileObject();
+                                        ushort hash_id = item_packet.ReadInt16();
+                                        item.type = item_packet.ReadByte();
+                                        item.size = item_packet.ReadInt32();
+                                        item.content = item_packet.ReadBytes();
+                                        byte[] data = ServerOutboundPackets.BrowseItemPacket(hash_id, item);
                                         if (user.supports_compression)
                                         {
                                             data = ServerOutboundPackets.CompressPacket(data);
@@ -631,8 +631,6 @@ namespace cb0tServer
             {
                 return true;               
             }
-            bool result;
-
             foreach(FilterItem item in fi)
             {
                 if(stripped.ToUpper().IndexOf(item.trigger.ToUpper()) > -1)
@@ -646,8 +644,7 @@ namespace cb0tServer
                             Stats.UsersParted++;
                             Stats.KickedUsers++;
                             AdminLog.WriteLine(userobj.name + " was kicked for typing in pm " + item.trigger);
-                            result = false;
-                            return result;
+                            return false;
 
                         case "ban":
                             UserPool.Broadcast(ServerOutboundPackets.AnnoucePacket(StringTemplate.GetString(48).Replace("+n", userobj.name)));
@@ -659,12 +656,10 @@ namespace cb0tServer
                             Stats.BannedUsers++;
                             Stats.KickedUsers++;
                             AdminLog.WriteLine(userobj.name + " was banned for typing in pm " + item.trigger);
-                            result = false;
-                            return result;
+                            return false;
 
                         case "censor":
-                            result = false;
-                            return result;
+                            return false;
                     }
                 }
             }
