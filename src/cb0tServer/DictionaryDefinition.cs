@@ -151,13 +151,13 @@ namespace cb0tServer
                 {
                     UserPool.Broadcast(vroom, ServerOutboundPackets.AnnoucePacket("\a\u000310Dictionary Definition for: \u000314" + query));
                     UserPool.Broadcast(vroom, ServerOutboundPackets.AnnoucePacket(" "));
-                    bool loop = true;
+                    bool alt = true;
 
                     for (int i = 0; i < dicEntries.Count; i++)
                     {
                         // alternate the colour of each line
-                        UserPool.Broadcast(vroom, ServerOutboundPackets.AnnoucePacket((loop ? "\u000306" : "\u000303") + (i + 1) + ". " + dicEntries[i]));
-                        loop = !loop;
+                        UserPool.Broadcast(vroom, ServerOutboundPackets.AnnoucePacket((alt ? "\u000306" : "\u000303") + (i + 1) + ". " + dicEntries[i]));
+                        alt = !alt;
                         // A blank separator goes between entries but not after the last one.
                         if (i < dicEntries.Count - 1)
                             UserPool.Broadcast(vroom, ServerOutboundPackets.AnnoucePacket(""));

@@ -117,7 +117,7 @@ namespace cb0tServer
             byte type = packet.ReadByte();
             uint size = packet.ReadInt32();
             ushort filenamelen = packet.ReadInt16();
-            byte[] filename = packet.ReadBytes((int)filenamelen);
+            byte[] filename = packet.ReadBytes(filenamelen);
             // Uppercased so the uppercased search strings match regardless of case.
             string str_filename = Encoding.UTF8.GetString(filename).ToUpper();
             byte[] metaextra = packet.ReadBytes();
@@ -200,7 +200,7 @@ namespace cb0tServer
             packet.SkipByte();
             byte sType = packet.ReadByte();
             ushort charlen = packet.ReadInt16();
-            byte[] databytes = packet.ReadBytes((int)charlen);
+            byte[] databytes = packet.ReadBytes(charlen);
             string searchString = Encoding.UTF8.GetString(databytes).ToUpper(); // uppercase to match the uppercased search names
             List<byte> outbuffer = new List<byte>(); // our outbuffer for compression
             SharedFileObject[] sfobjs;

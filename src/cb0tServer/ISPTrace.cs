@@ -18,7 +18,7 @@ namespace cb0tServer
         string query;
         string name;
 
-        public void Query(ushort vroom, UserObject query)
+        public void Query(ushort vroom, UserObject userobj)
         {
             //if a query is in progress let the user know to wait
             if (busy)
@@ -32,8 +32,8 @@ namespace cb0tServer
             //set up the query string
             this.vroom = vroom;
             // The IP is what gets looked up. The user's name appears only in the result header.
-            this.query = query.physical_ip.ToString();
-            this.name = query.name;
+            this.query = userobj.physical_ip.ToString();
+            this.name = userobj.name;
 
             //start the query
             busy = true;

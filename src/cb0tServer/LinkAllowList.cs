@@ -23,7 +23,7 @@ namespace cb0tServer
             {
                 if (lobj.name == c.name)
                 {
-                    lobj.ip1 = c.externalIp.GetAddressBytes()[0];
+                    lobj.ip_first_byte = c.externalIp.GetAddressBytes()[0];
                     lobj.port = c.port;
                     Save();
                     return false; // false indicates it was an update, not an addition
@@ -32,7 +32,7 @@ namespace cb0tServer
 
             LinkAllowListObject newobj = new LinkAllowListObject();
             newobj.name = c.name;
-            newobj.ip1 = c.externalIp.GetAddressBytes()[0];
+            newobj.ip_first_byte = c.externalIp.GetAddressBytes()[0];
             newobj.port = c.port;
 
             items.Add(newobj);
@@ -77,7 +77,7 @@ namespace cb0tServer
         {
             foreach (LinkAllowListObject lobj in items)
             {
-                if (lobj.name == c.name && lobj.ip1 == c.externalIp.GetAddressBytes()[0] && lobj.port == c.port)
+                if (lobj.name == c.name && lobj.ip_first_byte == c.externalIp.GetAddressBytes()[0] && lobj.port == c.port)
                 {
                     return true;
                 }
@@ -114,7 +114,7 @@ namespace cb0tServer
 
                     List<byte> bin = new List<byte>(Convert.FromBase64String(reader.ReadElementContentAsString()));
 
-                    lobj.ip1 = bin[0];
+                    lobj.ip_first_byte = bin[0];
                     bin.RemoveAt(0);
 
                     lobj.port = BitConverter.ToUInt16(bin.ToArray(), 0);
@@ -153,7 +153,7 @@ namespace cb0tServer
                 {
                     bin = new List<byte>();
 
-                    bin.Add(lobj.ip1);
+                    bin.Add(lobj.ip_first_byte);
                     bin.AddRange(BitConverter.GetBytes(lobj.port));
                     bin.AddRange(Encoding.UTF8.GetBytes(lobj.name));
 
@@ -177,7 +177,7 @@ namespace cb0tServer
 
     class LinkAllowListObject
     {
-        public byte ip1;
+        public byte ip_first_byte;
         public ushort port;
         public string name;
     }

@@ -51,7 +51,7 @@ namespace cb0tServer
                 returnName = "anon ";
 
                 foreach (byte f in b)
-                    returnName += string.Format("{0:x2}", Convert.ToUInt32(f));
+                    returnName += string.Format("{0:x2}", f);
             }
             return returnName;
         }
@@ -213,7 +213,7 @@ namespace cb0tServer
             SaveCustomNames();
         }
 
-        public static void RemoveCustomname(UserObject userobj)
+        public static void RemoveCustomName(UserObject userobj)
         {
             for (int i = 0; i < custom_names.Count; i++)
             {

@@ -37,17 +37,17 @@ namespace cb0tServer
             SaveBans();
         }
 
-        public static string RemoveBan(ushort _id)
+        public static string RemoveBan(ushort id)
         {
-            if (_id < banned_items.Count)
+            if (id < banned_items.Count)
             {
-                string name = banned_items[_id];
+                string ip = banned_items[id];
 
-                banned_items.RemoveAt(_id);
+                banned_items.RemoveAt(id);
                 
                 SaveBans();
 
-                return name;
+                return ip;
             }
 
             return null;

@@ -152,7 +152,7 @@ namespace cb0tServer
                         return true;
 
                     if (command == "uncustomname")
-                        NameHelpers.RemoveCustomname(target);
+                        NameHelpers.RemoveCustomName(target);
                     else if (rest.Length == 0)
                     {
                         Reply(userobj, in_main, "\x000314Usage: #customname <user_id> <custom_name>");

@@ -79,9 +79,7 @@ int m = t.Minute;
             // in template 99 becomes the time and "+t" becomes the main topic.
             if (Settings.clock)
             {
-                string nt = "";
-                nt += StringTemplate.GetString(99).Replace("+c", Time()).Replace("+t", main_topic);
-                return nt;
+                return StringTemplate.GetString(99).Replace("+c", Time()).Replace("+t", main_topic);
                
             }
 

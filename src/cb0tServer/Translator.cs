@@ -12,15 +12,15 @@ namespace cb0tServer
     {
         System.Threading.Thread thread;
         bool busy = false;
-        UserObject query;
+        UserObject userobj;
         string text;
-        public void Query(UserObject query, string text)
+        public void Query(UserObject userobj, string text)
         {
             // Unlike the dictionary, a request made while busy is dropped without any notice to
             // the user.
             if (busy)
                 return;
-            this.query = query;
+            this.userobj = userobj;
             this.text = text;
             busy = true;
             thread = new Thread(Work);
@@ -54,7 +54,7 @@ namespace cb0tServer
         string GetCode()
         {
 
-            switch (query.translate_type)
+            switch (userobj.translate_type)
             {
                 case 0:
                     return "en|ar";
@@ -123,7 +123,7 @@ namespace cb0tServer
                     src = src.Substring(0, src.IndexOf("</div>"));
                     // The result is posted as public text in the requesting user's name, marked
                     // with a prefix. If the marker is missing, nothing is posted at all.
-                    UserPool.Broadcast(query.vroom,ServerOutboundPackets.PublicTextPacket(query.name, "[translator] " + removeEntities(src)));
+                    UserPool.Broadcast(userobj.vroom,ServerOutboundPackets.PublicTextPacket(userobj.name, "[translator] " + removeEntities(src)));
                 }
                 reader.Close();
 

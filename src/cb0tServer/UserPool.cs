@@ -537,7 +537,7 @@ namespace cb0tServer
                         if(UserPool.Users[i].version.Length == 15)
                             if (UserPool.Users[i].version.StartsWith("Ares"))
                                 if ((UserPool.Users[i].version[10]).ToString() == ".")
-                                    if (!UserPool.Users[i].node_ip.Equals(IPAddress.Parse("0.0.0.0")))
+                                    if (!UserPool.Users[i].node_ip.Equals(IPAddress.Any))
                                         if (UserPool.Users[i].node_port != 0)
                                             users_with_nodes.Add(UserPool.Users[i].id);
 
@@ -562,13 +562,13 @@ namespace cb0tServer
 
             List<byte> data = new List<byte>();
 
-            foreach (ushort user in users_with_nodes)
+            foreach (ushort user_id in users_with_nodes)
             {
                 // Each entry is the node address bytes (4 for IPv4) followed by BitConverter's
                 // bytes of node_port, in the machine's byte order. Users is indexed by id here, as
                 // in RandomUser.
-                data.AddRange(Users[(int)user].node_ip.GetAddressBytes());
-                data.AddRange(BitConverter.GetBytes(Users[(int)user].node_port));
+                data.AddRange(Users[user_id].node_ip.GetAddressBytes());
+                data.AddRange(BitConverter.GetBytes(Users[user_id].node_port));
             }
 
             return data.ToArray();

@@ -110,10 +110,10 @@ namespace cb0tServer
 			SocketError err;
 			byte[] readbuf;
 			int r;
-			byte[] bin;
-			int x;
-			int y;
-			byte[] final;
+			byte[] received;
+			int cr_index;
+			int lf_index;
+			byte[] line;
 
             foreach (WebClientObject wsobj in clients)
             {
@@ -157,10 +157,10 @@ namespace cb0tServer
 							wsobj.receive_fails = 0;
 							
 							// OK
-							bin = new byte[r];
-							Array.Copy(readbuf,0,bin,0,r);
+							received = new byte[r];
+							Array.Copy(readbuf,0,received,0,r);
 							
-							wsobj.AddBytes(bin);
+							wsobj.AddBytes(received);
 						}
 						
 						// read received data, any pending?
@@ -176,19 +176,19 @@ namespace cb0tServer
 							}
 							
 							// find the line with newline
-							x = Array.IndexOf(readbuf, (byte)0x0D);
-							y = Array.IndexOf(readbuf, (byte)0x0A);
+							cr_index = Array.IndexOf(readbuf, (byte)0x0D);
+							lf_index = Array.IndexOf(readbuf, (byte)0x0A);
 							
-							if (x > -1 && y == x + 1)	// 0d0a?  should be on all browsers send http headers this way.  exception is "\n" surely
+							if (cr_index > -1 && lf_index == cr_index + 1)	// 0d0a?  should be on all browsers send http headers this way.  exception is "\n" surely
 							{
 								// exception at unpaired would just hang the connection for 15 seconds.  acceptable i think
-								final = new byte[x];
+								line = new byte[cr_index];
 								
-								Array.Copy(readbuf,0,final,0,x);
+								Array.Copy(readbuf,0,line,0,cr_index);
 								
-								wsobj.RemoveBytes(x + 2);
+								wsobj.RemoveBytes(cr_index + 2);
 								
-								if (WSHelpers.ProcessReceivedLine(wsobj, final))
+								if (WSHelpers.ProcessReceivedLine(wsobj, line))
 								{
 									// begin to populate the packet outbounds for this file
 									if (!WSHelpers.PopulateOutboundPackets(wsobj))

@@ -116,7 +116,7 @@ namespace cb0tServer.Tests
                 a.SendText(10, "r2 plain");
                 Assert.True(b.WaitFrom(10, "r2 a", "r2 plain"));
 
-                NameHelpers.RemoveCustomname(ua);
+                NameHelpers.RemoveCustomName(ua);
                 Assert.True(Command(h, "#customnames on", "custom names is on"));
                 Assert.True(Command(h, "#idle on", "idle monitoring is on"));
                 Assert.True(Command(h, "#colors on", "colors is on"));
